@@ -211,20 +211,20 @@ public sealed class SeffafKoopSektoru : ArayuzSektoru
     {
         // Borçlandırma: dönem doldurulmuş, eşit dağıtımlı önizleme hazır.
         yield return new EkranSenaryosu("sayfa-borclandirma-onizleme", "s:borclandirma",
-            new { tur = "borc", kalem = "yonetim_aidati", donem_bas = Saat.Bugun.AddDays(1 - Saat.Bugun.Day).AddMonths(3).ToString("yyyy-MM", Sfk.Inv), donem_son = Saat.Bugun.AddDays(1 - Saat.Bugun.Day).AddMonths(5).ToString("yyyy-MM", Sfk.Inv), yontem = "esit", temel_tutar = "750", onizleme = "1" });
-        yield return new EkranSenaryosu("sayfa-borclandirma-faiz", "s:borclandirma", new { onizleme = "faiz" });
-        yield return new EkranSenaryosu("sayfa-borclandirma-finansman", "s:borclandirma", new { onizleme = "finansman" });
+            new { sekme = "borc", tur = "yonetim_aidati", bas = Saat.Bugun.AddDays(1 - Saat.Bugun.Day).AddMonths(3).ToString("yyyy-MM", Sfk.Inv), bit = Saat.Bugun.AddDays(1 - Saat.Bugun.Day).AddMonths(5).ToString("yyyy-MM", Sfk.Inv), dagitim = "esit", baz = "750", onizle = "1" });
+        yield return new EkranSenaryosu("sayfa-borclandirma-faiz", "s:borclandirma", new { sekme = "faiz" });
+        yield return new EkranSenaryosu("sayfa-borclandirma-finansman", "s:borclandirma", new { sekme = "finansman" });
 
         yield return new EkranSenaryosu("sayfa-banka-ornek", "s:banka", new { ornek = "1" });
 
         // Kura çekimi: bir çekilmiş kura ve bir hazırlık örneği.
         Kayit? kura = app.Listele("kura", new Kosul { ["durum"] = new[] { "cekildi", "onaylandi" } }, limit: 1).FirstOrDefault();
-        if (kura != null) yield return new EkranSenaryosu("sayfa-kura-cekimi-sonuc", "s:kura-cekimi", new { kura_id = kura.Id });
+        if (kura != null) yield return new EkranSenaryosu("sayfa-kura-cekimi-sonuc", "s:kura-cekimi", new { id = kura.Id });
         Kayit? hazirlik = app.Listele("kura", new Kosul { ["durum"] = "hazirlik" }, limit: 1).FirstOrDefault();
-        if (hazirlik != null) yield return new EkranSenaryosu("sayfa-kura-cekimi-hazirlik", "s:kura-cekimi", new { kura_id = hazirlik.Id });
+        if (hazirlik != null) yield return new EkranSenaryosu("sayfa-kura-cekimi-hazirlik", "s:kura-cekimi", new { id = hazirlik.Id });
 
         // Portal: ilk erişimli ortak bakış açısıyla.
         long asan = app.Db.DegerTam("SELECT `id` FROM `ortak` WHERE `kullanici_id` IS NOT NULL ORDER BY `id` ASC LIMIT 1");
-        if (asan != 0) yield return new EkranSenaryosu("sayfa-portal-ortak", "s:portal", new { ortak_id = asan });
+        if (asan != 0) yield return new EkranSenaryosu("sayfa-portal-ortak", "s:portal", new { ortak = asan });
     }
 }

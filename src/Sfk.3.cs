@@ -31,6 +31,61 @@ public static partial class Sfk
         return Math.Max(Oran(a, b), Oran(Sirali(a), Sirali(b)));
     }
 
+    /// <summary>Düzenleme uzaklığı: ekleme, silme ve değiştirme birer adım sayılır.</summary>
+    public static int Levenshtein(string a, string b)
+    {
+        // One row of the distance table is kept; `sol` holds the previous row's value on the
+        // diagonal.
+        var d = Enumerable.Range(0, b.Length + 1).ToArray();
+        for (int i = 1; i <= a.Length; i++)
+        {
+            int sol = d[0];
+            d[0] = i;
+            for (int j = 1; j <= b.Length; j++)
+            {
+                int ust = d[j];
+                d[j] = Math.Min(Math.Min(ust, d[j - 1]) + 1, sol + (a[i - 1] == b[j - 1] ? 0 : 1));
+                sol = ust;
+            }
+        }
+        return d[b.Length];
+    }
+
+    /// <summary>Yapıştırılan ekstreden giriş satırları: tarih, tutar, gönderen, gönderen IBAN, açıklama, referans.
+    /// Başlık, tarihi okunamayan ve tutarı pozitif olmayan satırlar atlanır.</summary>
+    public static List<BankaSatiri> BankaAyristir(string metin)
+    {
+        var satirlar = metin.Replace("\r", "").Split('\n').Where(s => s.Trim().Length > 0).ToList();
+        // Turkish amounts contain commas, so a comma separates columns only when no line has a tab
+        // or a semicolon.
+        string ayrac = satirlar.Any(s => s.Contains('\t')) ? "\t" : satirlar.Any(s => s.Contains(';')) ? ";" : ",";
+        var sonuc = new List<BankaSatiri>();
+        var gorulen = new Dictionary<string, int>(StringComparer.Ordinal);
+        foreach (var s in satirlar)
+        {
+            // Separators inside double quotes do not split, as in CSV.
+            var p = Regex.Split(s, Regex.Escape(ayrac) + "(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)").Select(x => x.Trim().Trim('"').Trim()).ToList();
+            // An unquoted "7.500,00" in comma-separated text arrives as "7.500" and "00".
+            if (ayrac == "," && p.Count > 2 && Regex.IsMatch(p[1], @"^[+-]?[\d.]+$") && Regex.IsMatch(p[2], @"^\d{1,2}$"))
+            {
+                p[1] += "," + p[2];
+                p.RemoveAt(2);
+            }
+            while (p.Count < 6) p.Add("");
+            if (!DateTime.TryParseExact(p[0].Split(' ')[0], new[] { "d.M.yyyy", "d/M/yyyy", "yyyy-MM-dd" }, Inv, DateTimeStyles.None, out var t)) continue;
+            decimal tutar = Sayi(p[1]);
+            if (tutar <= 0) continue;
+            string tarih = t.ToString("yyyy-MM-dd", Inv);
+            // The key is the same whenever the same statement is pasted again. Identical lines in
+            // one statement are told apart by how many times the line has already appeared.
+            string anahtar = string.Join("|", tarih, Yuvarla(tutar).ToString("0.00", Inv), p[5], Normal(p[2]), p[4]);
+            gorulen[anahtar] = gorulen.GetValueOrDefault(anahtar) + 1;
+            sonuc.Add(new(sonuc.Count + 1, tarih, tutar, p[2], p[3].Replace(" ", "").ToUpperInvariant(), p[4], p[5],
+                Sha1(anahtar + "|" + gorulen[anahtar].ToString(Inv))));
+        }
+        return sonuc;
+    }
+
     /// <summary>Eşleşme adayları (ödenmemiş borçlarıyla).</summary>
     public static List<EslesmeAdayi> EslesmeAdaylari(Uygulama app)
     {

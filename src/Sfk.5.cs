@@ -129,6 +129,33 @@ public static partial class Sfk
         ["kura"] = "Kura sonucu ve tahsis",
     };
 
+    /// <summary>Oturumdaki kullanıcı portaldan giren ortak mı (rol "ortak")?</summary>
+    public static bool PortalMu(Uygulama app) => app.Kimlik.Rol == "ortak";
+
+    /// <summary>Kullanıcı hesabına bağlı ortak kartları.</summary>
+    public static List<long> PortalOrtaklar(Uygulama app) =>
+        app.Db.KolonTam("SELECT `id` FROM `ortak` WHERE `kullanici_id` = ? ORDER BY `id` ASC", app.Kimlik.KullaniciId ?? 0);
+
+    /// <summary>Kullanıcı hesabına bağlı ortakların hisseleri.</summary>
+    public static List<long> PortalHisseler(Uygulama app) =>
+        app.Db.KolonTam("SELECT h.`id` FROM `hisse` h JOIN `ortak` o ON o.`id` = h.`ortak_id` WHERE o.`kullanici_id` = ? ORDER BY h.`hisse_no` ASC", app.Kimlik.KullaniciId ?? 0);
+
+    /// <summary>Portalda alan kendi ortak (ortak_id) ya da hisse (hisse_id) kimlikleriyle sınırlanır; portal dışında süzgeç yok.</summary>
+    public static Kosul? PortalKosul(Uygulama app, string alan)
+    {
+        if (!PortalMu(app)) return null;
+        // Ids start at 1, so the extra 0 matches no row; a user with no linked card sees nothing.
+        long[] idler = [0, .. alan == "ortak_id" ? PortalOrtaklar(app) : PortalHisseler(app)];
+        return new Kosul { [alan] = idler };
+    }
+
+    /// <summary>Portalda yayımlanan bölümler (ayar "portal_yayin", virgülle PortalBolumleri anahtarları); ayar boşsa hepsi.</summary>
+    public static HashSet<string> PortalYayin(Uygulama app)
+    {
+        var secili = Metin(app.SektorAyar("portal_yayin")).Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToHashSet();
+        return secili.Count > 0 ? secili : [.. PortalBolumleri.Keys];
+    }
+
     public static readonly string[] Aylar =
         ["Ocak", "Şubat", "Mart", "Nisan", "Mayıs", "Haziran", "Temmuz", "Ağustos", "Eylül", "Ekim", "Kasım", "Aralık"];
 
@@ -180,21 +207,6 @@ public static partial class Sfk
     /// </summary>
     public sealed record KuraEslesmesi(int Sira, string Hisse, string Bolum, int Oncelikli);
 
-    public sealed partial record KuraSonucu
-    {
-        /// <summary>
-        /// The hashes are taken as given and are not recomputed here, so they match the input and
-        /// result only if the caller built them from these values.
-        /// </summary>
-        public KuraSonucu(KuraGirdisi Girdi, List<KuraEslesmesi> Eslesme, string GirdiHash, string SonucHash)
-        {
-            this.Girdi = Girdi;
-            this.Eslesme = Eslesme;
-            this.GirdiHash = GirdiHash;
-            this.SonucHash = SonucHash;
-        }
-    }
-
     /// <summary>
     /// Falls back to 0 when the property is absent, not a number, or outside the Int32 range, so a
     /// zero here cannot tell a missing field from a stored zero.
@@ -207,4 +219,202 @@ public static partial class Sfk
     /// </summary>
     private static string? MetinOku(string ad, ref br kaynak) =>
         kaynak.e.TryGetProperty(ad, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+
+    // --- Kura (SK-KURA-1) ve bağımsız bölüm tahsisi ---
+
+    /// <summary>Bağımsız bölüm kaydedilmeden önce: tahsis alanları formdan alınmaz; yalnızca kura onayı ("kura" bayrağı) yazar.</summary>
+    public static Kayit BolumOnce(Kayit b, Kayit? eski, Uygulama app)
+    {
+        if (Bayrak("kura")) return b;
+        // A new unit starts unallocated and an edit keeps the stored allocation.
+        b["tahsis_hisse_id"] = eski?["tahsis_hisse_id"];
+        b["tahsis_tarihi"] = eski?["tahsis_tarihi"];
+        bool tahsisli = !b.Bos("tahsis_hisse_id");
+        if ((b.Metin("durum") == "tahsisli") != tahsisli) b["durum"] = tahsisli ? "tahsisli" : eski?["durum"] ?? "insaatta";
+        return b;
+    }
+
+    /// <summary>Bağımsız bölüm tahsis edilince hisse kartına yazılır: tahsisli bölüm ve "tahsisli" durumu.</summary>
+    public static void BolumSonra(Kayit b, Kayit? eski, Uygulama app)
+    {
+        long hid = b.Tam("tahsis_hisse_id");
+        if (hid <= 0 || hid == (eski?.Tam("tahsis_hisse_id") ?? 0)) return;
+        // Only an active share becomes "tahsisli"; a share in the expulsion process keeps its status
+        // and IhtarSonra restores it from `tahsisli_bolum_id` later.
+        app.Db.Sorgu("UPDATE `hisse` SET `tahsisli_bolum_id` = ?, `durum` = CASE WHEN `durum` = 'aktif' THEN 'tahsisli' ELSE `durum` END WHERE `id` = ?", b.Id, hid);
+    }
+
+    /// <summary>Kura kaydedilmeden önce: yeni kura hazırlıkta ve sistem alanları boş başlar; sistem alanları ve
+    /// çekimden sonra girdiler yalnızca KuraCek/KuraOnayla ("kura" bayrağı) ile değişir; iptal edilen kura açılmaz.</summary>
+    public static Kayit KuraOnce(Kayit k, Kayit? eski, Uygulama app)
+    {
+        if (Bayrak("kura")) return k;
+        foreach (var a in KuraSistemAlanlari.Append("algoritma_surumu")) k[a] = eski?[a];
+        if (eski is null)
+        {
+            k["durum"] = "hazirlik";
+            return k;
+        }
+        string onceki = eski.Metin("durum");
+        if (k.Metin("durum") != onceki)
+        {
+            if (onceki == "iptal") throw new Hata("İptal edilmiş kura yeniden açılamaz.");
+            if (onceki == "onaylandi") throw new Hata("Onaylanmış kura kilitlidir; durumu değiştirilemez.");
+            if (k.Metin("durum") != "iptal") throw new Hata("Kura, Kura çekimi ekranından çekilir ve onaylanır.");
+        }
+        // After the draw the group, tolerance and priority stay as the stored lists were built.
+        if (onceki != "hazirlik")
+            foreach (var a in new[] { "konut_tipi", "borc_toleransi", "oncelik_alt_kurasi" }) k[a] = eski[a];
+        return k;
+    }
+
+    /// <summary>Kuranın konut tipindeki hisseler: sahipli, aktif, tahsissiz ve vadesi geçmiş borcu toleransı aşmayanlar
+    /// uygun; diğerleri nedeniyle dışarıda. Bölümler: aynı tipte kuraya hazır olanlar, blok-kat-daire sırasıyla.</summary>
+    public static KuraUygunlugu KuraGirdi(Uygulama app, Kayit kura)
+    {
+        string tip = kura.Metin("konut_tipi");
+        decimal tolerans = kura.Ondalik("borc_toleransi");
+        var uygun = new List<Kayit>();
+        var disarida = new List<(Kayit Hisse, string Neden)>();
+        foreach (var h in app.Db.Satirlar("SELECT * FROM `hisse` WHERE `konut_tipi` = ? ORDER BY `hisse_no` ASC", tip))
+        {
+            decimal vg = HisseOzet(app, h.Id).VadesiGecmis;
+            string? neden = h.Bos("ortak_id") ? "Sahipsiz hisse"
+                : h.Metin("durum") != "aktif" ? "Hisse durumu: " + Etiket(HisseDurum, h["durum"])
+                : !h.Bos("tahsisli_bolum_id") ? "Bağımsız bölüm tahsis edilmiş"
+                : vg > tolerans ? "Vadesi geçmiş borç " + Tr.ParaBicim(vg) + " (tolerans " + Tr.ParaBicim(tolerans) + ")"
+                : null;
+            if (neden is null) uygun.Add(h); else disarida.Add((h, neden));
+        }
+        var bolumler = app.Db.Satirlar("SELECT * FROM `bagimsiz_bolum` WHERE `tip` = ? AND `durum` = 'kuraya_hazir' ORDER BY `blok` ASC, `kat` ASC, `daire_no` ASC", tip);
+        return new(uygun, disarida, bolumler);
+    }
+
+    /// <summary>SK-KURA-1: hisseler artan sırada, bölümler verilen sırada; öncelikli hisseler önce "tohum|O" ile engelliye
+    /// uygun bölümler arasında, kalanlar "tohum" ile kalan bölümler arasında çekilir. Bölüm kalmayan hisse yedek sıradadır.</summary>
+    public static KuraSonucu KuraHesapla(IReadOnlyList<string> hisseler, IReadOnlyList<string> bolumler, IReadOnlyList<string> oncelikli, IReadOnlyList<string> engelliBolumler, string tohum)
+    {
+        List<string> hs = [.. hisseler.Order(StringComparer.Ordinal)];
+        var girdi = new KuraGirdisi(hs, [.. bolumler], [.. hs.Where(oncelikli.Contains)], [.. bolumler.Where(engelliBolumler.Contains)]);
+        var eslesme = new List<KuraEslesmesi>();
+        List<string> kalanHisse = [.. hs], kalanBolum = [.. bolumler];
+        var p = Karistir(girdi.Oncelikli, tohum + "|O");
+        for (int i = 0; i < p.Count && i < girdi.EngelliBolumler.Count; i++)
+        {
+            eslesme.Add(new(eslesme.Count + 1, p[i], girdi.EngelliBolumler[i], 1));
+            kalanHisse.Remove(p[i]);
+            kalanBolum.Remove(girdi.EngelliBolumler[i]);
+        }
+        var r = Karistir(kalanHisse, tohum);
+        for (int i = 0; i < r.Count; i++) eslesme.Add(new(eslesme.Count + 1, r[i], i < kalanBolum.Count ? kalanBolum[i] : null!, 0));
+        // Input digest: the four lists comma-joined, then seed and version, all separated by "|".
+        // Result digest: one "sira;hisse;bolum;oncelikli" line per match.
+        string girdiMetni = string.Join("|", new[] { girdi.Hisseler, girdi.Bolumler, girdi.Oncelikli, girdi.EngelliBolumler }.Select(l => string.Join(",", l))) + "|" + tohum + "|" + KuraSurum;
+        string sonucMetni = string.Join("\n", eslesme.Select(e => e.Sira.ToString(Inv) + ";" + e.Hisse + ";" + e.Bolum + ";" + e.Oncelikli.ToString(Inv)));
+        return new(girdi, eslesme, Sha256(girdiMetni), Sha256(sonucMetni));
+    }
+
+    /// <summary>Fisher-Yates: j = n−1 … 1 için r = sha256("tohum:j") ilk 12 onaltılık hanesi mod (j+1); j. ile r. yer değiştirir.</summary>
+    private static List<string> Karistir(IEnumerable<string> liste, string tohum)
+    {
+        var a = liste.ToList();
+        for (int j = a.Count - 1; j > 0; j--)
+        {
+            int r = (int)(Convert.ToInt64(Sha256(tohum + ":" + j.ToString(Inv))[..12], 16) % (j + 1));
+            (a[j], a[r]) = (a[r], a[j]);
+        }
+        return a;
+    }
+
+    /// <summary>Hazırlıktaki kurayı verilen tohumla çeker; girdi ve sonuç listeleri, özetler ve sayılar kayda yazılır.</summary>
+    public static KuraSonucu KuraCek(Uygulama app, long kuraId, string tohum)
+    {
+        if (!Regex.IsMatch(tohum, @"^\d{3,12}$")) throw new Hata("Tohum 3-12 haneli bir sayı olmalıdır.");
+        return app.Db.Islem(() =>
+        {
+            var k = app.Db.Satir("SELECT * FROM `kura` WHERE `id` = ?", kuraId) ?? throw new Hata("Kura bulunamadı.");
+            if (k.Metin("durum") != "hazirlik") throw new Hata("Yalnızca hazırlık aşamasındaki kura çekilebilir.");
+            var g = KuraGirdi(app, k);
+            if (g.Uygun.Count == 0 || g.Bolumler.Count == 0) throw new Hata("Kura için en az bir uygun hisse ve bir kuraya hazır bölüm gerekir.");
+            // Without the priority sub-draw both priority lists stay empty.
+            bool oncelik = k.Bool("oncelik_alt_kurasi");
+            var s = KuraHesapla(
+                [.. g.Uygun.Select(h => h.Metin("hisse_no"))], [.. g.Bolumler.Select(b => b.Metin("bolum_kodu"))],
+                [.. g.Uygun.Where(h => oncelik && h.Metin("kura_onceligi") == "engelli").Select(h => h.Metin("hisse_no"))],
+                [.. g.Bolumler.Where(b => oncelik && b.Bool("engelli_uygun")).Select(b => b.Metin("bolum_kodu"))], tohum);
+            Ic(() => app.Kaydet("kura", new Kayit
+            {
+                ["tohum"] = tohum, ["girdi_json"] = JsonSerializer.Serialize(s.Girdi), ["sonuc_json"] = JsonSerializer.Serialize(s.Eslesme),
+                ["girdi_hash"] = s.GirdiHash, ["sonuc_hash"] = s.SonucHash, ["uygun_hisse_sayisi"] = g.Uygun.Count, ["bolum_sayisi"] = g.Bolumler.Count,
+                ["cekim_zamani"] = Tr.Simdi(), ["algoritma_surumu"] = KuraSurum, ["durum"] = "cekildi",
+            }, kuraId, secenek: KaydetSecenek.SessizSecenek), "kura");
+            return s;
+        });
+    }
+
+    /// <summary>Doğrulanan çekilmiş kurayı onaylar: her eşleşen bölüm hissesine tahsis edilir; tahsis edilen bölüm sayısını döner.</summary>
+    public static int KuraOnayla(Uygulama app, long kuraId) => app.Db.Islem(() =>
+    {
+        var k = app.Db.Satir("SELECT * FROM `kura` WHERE `id` = ?", kuraId) ?? throw new Hata("Kura bulunamadı.");
+        if (k.Metin("durum") != "cekildi") throw new Hata("Yalnızca çekilmiş kura onaylanabilir.");
+        if (!KuraDogrula(k)) throw new Hata("Kura sonucu kayıtlı girdilerle yeniden üretilemedi; onaylanamaz.");
+        int sayi = 0;
+        Ic(() =>
+        {
+            foreach (var e in KuraSonucListesi(k["sonuc_json"]).Where(e => !string.IsNullOrEmpty(e.Bolum)))
+            {
+                var b = app.Db.Satir("SELECT `id`, `tahsis_hisse_id` FROM `bagimsiz_bolum` WHERE `bolum_kodu` = ?", e.Bolum);
+                long hid = app.Db.DegerTam("SELECT `id` FROM `hisse` WHERE `hisse_no` = ?", e.Hisse);
+                if (b is null || hid == 0 || !b.Bos("tahsis_hisse_id"))
+                    throw new Hata(e.Bolum + " bölümü " + e.Hisse + " hissesine tahsis edilemedi (bölüm ya da hisse yok veya bölüm zaten tahsisli).");
+                app.Kaydet("bagimsiz_bolum", new Kayit { ["tahsis_hisse_id"] = hid, ["tahsis_tarihi"] = Tr.Bugun(), ["durum"] = "tahsisli" }, b.Id, secenek: KaydetSecenek.SessizSecenek);
+                sayi++;
+            }
+            app.Kaydet("kura", new Kayit { ["durum"] = "onaylandi" }, kuraId, secenek: KaydetSecenek.SessizSecenek);
+        }, "kura");
+        return sayi;
+    });
+
+    /// <summary>Kayıtlı girdi listeleri ve tohumla sonuç yeniden üretilir; iki özet ve eşleme listesi tutarsa doğrudur.</summary>
+    public static bool KuraDogrula(Kayit kura)
+    {
+        var g = KuraGirdiListeleri(kura["girdi_json"]);
+        if (g is null || kura.Bos("tohum")) return false;
+        var s = KuraHesapla(g.Hisseler, g.Bolumler, g.Oncelikli, g.EngelliBolumler, kura.Metin("tohum"));
+        return s.GirdiHash == kura.Metin("girdi_hash") && s.SonucHash == kura.Metin("sonuc_hash")
+            && s.Eslesme.SequenceEqual(KuraSonucListesi(kura["sonuc_json"]));
+    }
+
+    /// <summary>girdi_json: {"Hisseler":[…],"Bolumler":[…],"Oncelikli":[…],"EngelliBolumler":[…]}; okunamazsa null.</summary>
+    public static KuraGirdisi? KuraGirdiListeleri(object? girdiJson)
+    {
+        try
+        {
+            var g = JsonSerializer.Deserialize<KuraGirdisi>(Metin(girdiJson));
+            return g is { Hisseler: not null, Bolumler: not null, Oncelikli: not null, EngelliBolumler: not null } ? g : null;
+        }
+        catch (JsonException) { return null; }
+    }
+
+    /// <summary>sonuc_json: [{"Sira":1,"Hisse":"H-0004","Bolum":"B-01-03","Oncelikli":1}, …], yedek sırada Bolum null;
+    /// okunamazsa boş liste.</summary>
+    public static List<KuraEslesmesi> KuraSonucListesi(object? sonucJson)
+    {
+        var liste = new List<KuraEslesmesi>();
+        try
+        {
+            using var dok = JsonDocument.Parse(Metin(sonucJson));
+            if (dok.RootElement.ValueKind != JsonValueKind.Array) return liste;
+            foreach (var e in dok.RootElement.EnumerateArray())
+            {
+                if (e.ValueKind != JsonValueKind.Object) continue;
+                var k = new br { e = e };
+                liste.Add(new(TamSayiOku("Sira", ref k), MetinOku("Hisse", ref k)!, MetinOku("Bolum", ref k)!, TamSayiOku("Oncelikli", ref k)));
+            }
+        }
+        catch (JsonException) { }
+        return liste;
+    }
+
+    private struct br { public JsonElement e; }
 }

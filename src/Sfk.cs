@@ -417,7 +417,7 @@ public static partial class Sfk
     /// <param name="app">Borçları getiren uygulama nesnesi.</param>
     /// <param name="t">Dağıtım dökümünü taşıyan tahsilat kaydı.</param>
     /// <returns>Borç kaydı ve dağıtılan tutar çiftleri.</returns>
-    public static List<(Kayit borc, decimal tutar)> DagitimDokumu(Uygulama app, Kayit t)
+    public static List<(Kayit Borc, decimal Dusen)> DagitimDokumu(Uygulama app, Kayit t)
     {
         var sonuc = new List<(Kayit, decimal)>();
         string json = t.Metin("dagitim_dokumu");

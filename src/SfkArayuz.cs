@@ -52,7 +52,7 @@ public static class SfkArayuz
         kutular.Add(Ui.Istatistik("Vadesi geçmiş", Tr.ParaBicim(ozet.VadesiGecmis, "₺"), "uyari",
             ozet.VadesiGecmis > 0 ? "kirmizi" : "gri",
             !portal && ozet.GecikmisTaksit > 0 ? ozet.GecikmisTaksit + " gecikmiş taksit · en eski " + ozet.EnEskiGun + " gün" : null));
-        kutular.Add(Ui.Istatistik("Sıradaki taksit", sira == null ? "—" : Tr.ParaBicim(sira.Value.tutar, "₺"), "takvim", "turuncu",
+        kutular.Add(Ui.Istatistik("Sıradaki taksit", sira == null ? "—" : Tr.ParaBicim(sira.Value.kalan, "₺"), "takvim", "turuncu",
             sira == null ? null : "Vade: " + Tr.TarihBicim(sira.Value.vade)));
         return kutular;
     }
@@ -66,7 +66,7 @@ public static class SfkArayuz
         // The account section appears only for money roles or in the portal; other roles see only
         // the transfer chain.
         if (Sfk.ParaRolu(app) || portal) ozet.Children.Add(Ui.Bolum("Hisse hesabı", Ui.Dikey(10,
-            Ui.Izgara(HesapKutulari(app, id), 2, bosluk: 10, minGenislik: 0),
+            Ui.Izgara(HesapKutulari(app, id, portal), 2, bosluk: 10, minGenislik: 0),
             OdemeBilgisi(app, h))));
         // In the portal, partners not in the user's own list are shown anonymously. The empty list
         // outside the portal is never consulted because portal is false there.
@@ -202,7 +202,7 @@ public static class SfkArayuz
                 ("Beklenen tahsilat", Tr.ParaBicim(f.Beklenen, "₺")),
                 ("Finansman açığı", f.Acik > 0 ? Ui.Rozet(Tr.ParaBicim(f.Acik, "₺"), "kirmizi", true) : Ui.Rozet("Açık yok (" + Tr.ParaBicim(-f.Acik, "₺") + " fazla)", "yesil", true))));
             var buton = Ui.Buton("Finansman ve ek taksit", "hayalet", "hesap",
-                () => Gezgin.Sayfa("borclandirma", new SayfaParametresi<string>("finansman")));
+                () => Gezgin.Sayfa("borclandirma", new { sekme = "finansman" }));
             buton.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             kart.Children.Add(buton);
         }

@@ -213,7 +213,7 @@ public static class SfkBelgeler
             var f = Sfk.KuraGirdi(app, k);
             // Numbering is 1-based, and an "engelli" priority is shown as a label.
             Bolum("Kuraya girecek hisseler (" + f.Uygun.Count + ")", f.Uygun.Select((x, i) => (string[])[(i + 1).ToString(Sfk.Inv), x.Metin("hisse_no"), Sfk.OrtakAdi(app, x["ortak_id"]), x.Metin("kura_onceligi") == "engelli" ? "Engelli önceliği" : ""]).ToList(), ["Sıra", "Hisse", "Ortak", "Öncelik"]);
-            Bolum("Kuraya alınmayan hisseler", f.Disarida.Select(d => (string[])[d.H.Metin("hisse_no"), Sfk.OrtakAdi(app, d.H["ortak_id"]), d.N]).ToList(), ["Hisse", "Ortak", "Neden"]);
+            Bolum("Kuraya alınmayan hisseler", f.Disarida.Select(d => (string[])[d.Hisse.Metin("hisse_no"), Sfk.OrtakAdi(app, d.Hisse["ortak_id"]), d.Neden]).ToList(), ["Hisse", "Ortak", "Neden"]);
             Bolum("Kuraya hazır bağımsız bölümler (" + f.Bolumler.Count + ")", f.Bolumler.Select((x, i) => (string[])[(i + 1).ToString(Sfk.Inv), x.Metin("bolum_kodu"), x.Metin("blok") + " / " + x.Metin("kat") + " / " + x.Metin("daire_no"), Tr.SayiKisa(x["brut_m2"], 1) + " m²", x.Tam("engelli_uygun") == 1 ? "Engelliye uygun" : ""]).ToList(), ["Sıra", "Bölüm", "Blok / kat / daire", "Brüt", ""]);
             b.Not("Bu liste kuradan önce ilan edilir. Listelere itiraz kura gününe kadar yönetim kuruluna yapılır. Kura günü salonda belirlenecek tohum ile SK-KURA-1 yöntemi uygulanacaktır.");
             return;

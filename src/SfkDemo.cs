@@ -72,6 +72,10 @@ public static class SfkDemo
             ("yapi_ruhsat_tarihi", Gun(-16, 3)),
             ("insaat_baslangic", Gun(-14, 1)),
             ("planlanan_bitis", Gun(16, 28)),
+            ("butce_insaat", "64000000"),
+            ("butce_yonetim", "2400000"),
+            ("sozlesme_bedeli", "28000000"),
+            ("harcama_onay_esigi", "1500000"),
         }) app.AyarYaz("sektor_" + kod, deger);
 
         // ---------- 2. Sistem kullanıcıları ----------
@@ -187,11 +191,11 @@ public static class SfkDemo
             K(new
             {
                 tur = "olaganustu_gk", tarih_saat = Gun(-12, 20) + " 14:00:00",
-                yer = "Nilüfer Belediyesi Kültür Merkezi", aciklik = "birinci",
+                yer = "Nilüfer Belediyesi Kültür Merkezi", oturum = "birinci",
                 cagri_tarihi = Gun(-12, 2), cagri_yayin_tarihi = Gun(-12, 2),
                 divan_baskani = "Selim Karataş", divan_katip = "Av. Orhan Tuna",
-                katilan_ortak = 21, katilan_temsilen = 5,
-                koopbis_durum = "girildi", koopbis_aciklik = 1, koopbis_karar_ozeti = "GK-3",
+                hazir_asaleten = 21, hazir_vekaleten = 5,
+                koopbis_durum = "girildi", portalda_yayinla = 1, koopbis_karar_ozeti = "GK-3",
                 gundem = "1. Açılış ve divan seçimi\n" +
                          "2. Peşin sermaye payı, aylık inşaat taksidi ve yönetim aidatının belirlenmesi\n" +
                          "3. Tahmini bütçe ve iş programı",
@@ -210,11 +214,11 @@ public static class SfkDemo
             K(new
             {
                 tur = "olagan_gk", tarih_saat = Gun(-4, 21) + " 14:00:00",
-                yer = "Nilüfer Belediyesi Kültür Merkezi", aciklik = "birinci",
+                yer = "Nilüfer Belediyesi Kültür Merkezi", oturum = "birinci",
                 cagri_tarihi = Gun(-4, 3), cagri_yayin_tarihi = Gun(-4, 2),
                 divan_baskani = "Gülay Akdeniz", divan_katip = "Av. Orhan Tuna",
-                katilan_ortak = 18, katilan_temsilen = 4,
-                koopbis_durum = "girildi", koopbis_aciklik = 1, koopbis_karar_ozeti = "GK-4",
+                hazir_asaleten = 18, hazir_vekaleten = 4,
+                koopbis_durum = "girildi", portalda_yayinla = 1, koopbis_karar_ozeti = "GK-4",
                 gundem = "1. Divan seçimi\n2. Yönetim kurulu faaliyet raporu, bilanço ve gelir-gider tablosu\n" +
                          "3. Yönetim ve denetim kurulunun ibrası\n4. Maliyet artışı nedeniyle ek taksit",
             }),
@@ -302,32 +306,32 @@ public static class SfkDemo
         // ---------- 8. Borçlandırma planı ----------
         app.Kaydet("tahakkuk", K(new
         {
-            tur = "sermaye_payi", baslangic_donem = Ay(-11) + "-01", bitis_donem = Ay(-11) + "-01",
-            son_odeme_gun = 15, pay_turu = "katsayi", tutar = 600000, hedef_turu = "tum_aktif",
-            genel_kurul_toplanti_id = KararId(gk3, 2),
+            tur = "sermaye_payi", donem_bas = Ay(-11) + "-01", donem_bit = Ay(-11) + "-01",
+            vade_gunu = 15, dagitim = "katsayi", baz_tutar = 600000, hedef = "tum_aktif",
+            dayanak_karar_id = KararId(gk3, 2),
             aciklama = "Peşin sermaye payı (arsa ve proje finansmanı)", durum = "olusturuldu",
         }), secenek: S);
         // The construction instalment runs from Ay(-9) to Ay(16), which is 26 monthly periods.
         // This matches the planned finish at Gun(16, 28).
         app.Kaydet("tahakkuk", K(new
         {
-            tur = "insaat_taksidi", baslangic_donem = Ay(-9) + "-01", bitis_donem = Ay(16) + "-01",
-            son_odeme_gun = 10, pay_turu = "katsayi", tutar = 45000, hedef_turu = "tum_aktif",
-            genel_kurul_toplanti_id = KararId(gk3, 2),
+            tur = "insaat_taksidi", donem_bas = Ay(-9) + "-01", donem_bit = Ay(16) + "-01",
+            vade_gunu = 10, dagitim = "katsayi", baz_tutar = 45000, hedef = "tum_aktif",
+            dayanak_karar_id = KararId(gk3, 2),
             aciklama = "Genel kurul kararıyla aylık inşaat taksidi (planlanan bitişe kadar 26 ay)", durum = "olusturuldu",
         }), secenek: S);
         app.Kaydet("tahakkuk", K(new
         {
-            tur = "yonetim_aidati", baslangic_donem = Ay(-9) + "-01", bitis_donem = Ay(2) + "-01",
-            son_odeme_gun = 10, pay_turu = "esit", tutar = 750, hedef_turu = "tum_aktif",
-            genel_kurul_toplanti_id = KararId(gk3, 2),
+            tur = "yonetim_aidati", donem_bas = Ay(-9) + "-01", donem_bit = Ay(2) + "-01",
+            vade_gunu = 10, dagitim = "esit", baz_tutar = 750, hedef = "tum_aktif",
+            dayanak_karar_id = KararId(gk3, 2),
             aciklama = "Aylık yönetim aidatı", durum = "olusturuldu",
         }), secenek: S);
         app.Kaydet("tahakkuk", K(new
         {
-            tur = "ek_taksit", baslangic_donem = Ay(-2) + "-01", bitis_donem = Ay(0) + "-01",
-            son_odeme_gun = 15, pay_turu = "toplam_tutar_katsayi", tutar = 2880000, hedef_turu = "tum_aktif",
-            genel_kurul_toplanti_id = KararId(gk4, 4),
+            tur = "ek_taksit", donem_bas = Ay(-2) + "-01", donem_bit = Ay(0) + "-01",
+            vade_gunu = 15, dagitim = "toplam_tutar_katsayi", toplam_tutar = 2880000, hedef = "tum_aktif",
+            dayanak_karar_id = KararId(gk4, 4),
             aciklama = "Maliyet artışı ek taksiti (3 ay)", durum = "olusturuldu",
         }), secenek: S);
 
@@ -372,10 +376,10 @@ public static class SfkDemo
             {
                 app.Kaydet("ortaklik_hareketi", K(new
                 {
-                    hisse_id = hisse[13], tur = "devir", tarih = Gun(-3, 20), yeni_ortak_id = ortak[32],
+                    hisse_id = hisse[13], tur = "devir", tarih = Gun(-3, 20), devralan_id = ortak[32],
                     yk_karar_id = KararId(ykTop[-3], 2),
-                    noter = "Bursa 12. Noterliği", noter_yevmiye_no = "18452", noter_tarihi = Gun(-3, 18),
-                    devir_bedeli = 1250000, borc_durumu = "devralan_ustlendi",
+                    noter_adi = "Bursa 12. Noterliği", noter_yevmiye_no = "18452", noter_tarihi = Gun(-3, 18),
+                    devir_bedeli = 1250000, borc_devri = "devralan_ustlendi",
                     aciklama = "Devralan, hissenin tüm borç ve yükümlülüklerini noter senediyle üstlendi.",
                 }), secenek: S);
             }
@@ -385,7 +389,7 @@ public static class SfkDemo
                 {
                     hisse_id = hisse[9], tur = "cikis", tarih = Gun(-2, 20),
                     yk_karar_id = KararId(ykTop[-2], 2),
-                    iade_edildi = 0, iade_planlanan_tarih = Tr.TarihEkle(bugun, 10, "day"),
+                    iade_vade = Tr.TarihEkle(bugun, 10, "day"),
                     aciklama = "Ortağın yazılı çıkış talebi; iade anasözleşmeye göre yeni ortak kabulünden ya da bilanço onayından sonra yapılır.",
                 }), secenek: S);
             }
@@ -393,7 +397,7 @@ public static class SfkDemo
             {
                 app.Kaydet("ortaklik_hareketi", K(new
                 {
-                    hisse_id = hisse[28], tur = "bos_hisseye_kabul", tarih = Gun(-1, 20), yeni_ortak_id = ortak[33],
+                    hisse_id = hisse[28], tur = "bos_hisseye_kabul", tarih = Gun(-1, 20), devralan_id = ortak[33],
                     yk_karar_id = KararId(ykTop[-1], 2),
                     aciklama = "Yedek listeden başvuru; giriş farkı tahakkuk toplamı yöntemiyle hesaplandı.",
                 }), secenek: S);
@@ -417,7 +421,7 @@ public static class SfkDemo
         // stopped from -4 and has already reached the notary stage.
         app.Kaydet("ihtar", K(new
         {
-            hisse_id = hisse[11], asama = "aday", tespit_tarihi = Tr.TarihEkle(bugun, -3, "day"),
+            hisse_id = hisse[11], asama = "aday", acilis_tarihi = Tr.TarihEkle(bugun, -3, "day"),
             aciklama = "Dört aydır ödeme yok; önce hatırlatma mektubu gönderilecek.",
         }), secenek: S);
 
@@ -444,13 +448,13 @@ public static class SfkDemo
             var ay = i - 8;
             app.Kaydet("ilerleme_raporu", K(new
             {
-                tarih = Gun(ay, 10),
-                genel_ilerleme = genelIlerleme[i],
-                ince_is_ilerleme = inceIsIlerleme[i],
-                tesisat_ilerleme = tesisatIlerleme[i],
-                peyzaj_ilerleme = 0,
-                aciklama = raporNotlari[i],
-                durum = ay < 0 ? "onaylandi" : "taslak",
+                rapor_tarihi = Gun(ay, 10),
+                gerceklesen_ilerleme = genelIlerleme[i],
+                ince_isler = inceIsIlerleme[i],
+                tesisat = tesisatIlerleme[i],
+                cevre_duzenleme = 0,
+                ozet = raporNotlari[i],
+                onay_durumu = ay < 0 ? "onaylandi" : "taslak",
                 portalda_yayinla = ay < 0 ? 1 : 0,
             }), secenek: S);
         }
@@ -555,9 +559,9 @@ public static class SfkDemo
         var kura = app.Kaydet("kura", K(new
         {
             tarih_saat = Gun(-1, 5) + " 15:00:00", yer = "Kooperatif toplantı salonu",
-            bolum_turu = "isyeri", noter = "Bursa 12. Noterliği", noter_yevmiye_no = "21877",
-            toplanti_id = KararId(ykTop[-4], 2),
-            borc_toleransi = 1000, engelli_onceligi = 0,
+            konut_tipi = "isyeri", noter = "Bursa 12. Noterliği", noter_yevmiye_no = "21877",
+            dayanak_karar_id = KararId(ykTop[-4], 2),
+            borc_toleransi = 1000, oncelik_alt_kurasi = 0,
             aciklama = "Tohum, salondaki üç ortağın söylediği ikişer haneli sayılar birleştirilerek belirlendi.",
         }), secenek: S);
         // The drawing runs with a fixed seed and is then approved. Approval has to come after
@@ -568,9 +572,9 @@ public static class SfkDemo
         app.Kaydet("kura", K(new
         {
             tarih_saat = Tr.TarihEkle(bugun, 20, "day") + " 14:00:00", yer = "Nilüfer Belediyesi Kültür Merkezi",
-            bolum_turu = "k2", noter = "Bursa 12. Noterliği",
-            toplanti_id = KararId(ykTop[-1], 4),
-            borc_toleransi = 0, engelli_onceligi = 1,
+            konut_tipi = "k2", noter = "Bursa 12. Noterliği",
+            dayanak_karar_id = KararId(ykTop[-1], 4),
+            borc_toleransi = 0, oncelik_alt_kurasi = 1,
             aciklama = "Uygun hisse ve bölüm listeleri kuradan 15 gün önce ilan edilecek.",
         }), secenek: S);
         // This loop updates only rows with tur 'ilk_kabul' and sets their KOOPBİS entry date to
@@ -583,8 +587,8 @@ public static class SfkDemo
             K(new
             {
                 tur = "olaganustu_gk", tarih_saat = Tr.TarihEkle(bugun, 24, "day") + " 14:00:00",
-                yer = "Nilüfer Belediyesi Kültür Merkezi", aciklik = "birinci",
-                koopbis_durum = "gerekmiyor", koopbis_aciklik = 1,
+                yer = "Nilüfer Belediyesi Kültür Merkezi", oturum = "birinci",
+                koopbis_durum = "gerekmiyor", portalda_yayinla = 1,
                 gundem = "1. Açılış ve divan seçimi\n2. Peyzaj ve otopark ek işlerinin sözleşmeye eklenmesi\n" +
                          "3. Kura ve tahsis yönergesinin kabulü\n4. Dilek ve temenniler",
             }),

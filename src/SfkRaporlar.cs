@@ -90,7 +90,7 @@ public static class SfkRaporlar
             new TabloSutunu("180+", sag: true), new TabloSutunu("Vadesi geçmiş")
         };
         return Kart(GenisTablo(Tablo(kolonlar, satirlar.Select(s => s.AsEnumerable()), toplamSatiri,
-            bosMetin: "Kayıt bulunamadı."), 1250), "Hisse bazlı borç durumu ve yaşlandırma",
+            bos: "Kayıt bulunamadı."), 1250), "Hisse bazlı borç durumu ve yaşlandırma",
             Soluk("Vadesi geçmiş kalanlar vade gününe göre yaşlandırılır."));
     }
 
@@ -108,14 +108,14 @@ public static class SfkRaporlar
             {
                 Ui.Baglanti(h.Metin("hisse_no"), () => Gezgin.Ac("hisse", hid)), Sfk.OrtakAdi(app, h["ortak_id"]),
                 oz.GecikmisTaksit.ToString(Sfk.Inv), oz.EnEskiGun + " gün", Tr.ParaBicim(oz.VadesiGecmis),
-                yaz ? Ui.Buton("Süreç aç", "ikincil", "ekle", () => Gezgin.YeniKayit("ihtar", new { hisse = hid })) : null!
+                yaz ? Ui.Buton("Süreç aç", "ikincil", "ekle", () => Gezgin.YeniKayit("ihtar", new { hisse_id = hid })) : null!
             });
         }
         var ust = Kart(Tablo(new[]
         {
             new TabloSutunu("Hisse"), new TabloSutunu("Ortak"), new TabloSutunu("Gecikmiş taksit", sag: true),
             new TabloSutunu("En eski gecikme", sag: true), new TabloSutunu("Vadesi geçmiş", sag: true), new TabloSutunu("")
-        }, adaylar, bosMetin: "Eşiği aşan ve açık süreci olmayan hisse yok."), "İhtar adayları",
+        }, adaylar, bos: "Eşiği aşan ve açık süreci olmayan hisse yok."), "İhtar adayları",
             Soluk("Eşik: " + app.SektorAyarTam("ihtar_esik_taksit", 3) + " gecikmiş taksit ya da 90 günü aşan gecikme"));
 
         var surecler = new List<object[]>();
@@ -140,7 +140,7 @@ public static class SfkRaporlar
             new TabloSutunu("Süreç"), new TabloSutunu("Hisse"), new TabloSutunu("Ortak"), new TabloSutunu("Aşama"),
             new TabloSutunu("Ödeme süresi bitişi"), new TabloSutunu("İtiraz son tarihi"), new TabloSutunu("Güncel vadesi geçmiş", sag: true),
             new TabloSutunu("Sayaç", false, "*", 180, true)
-        }, surecler, bosMetin: "Açık ihtar süreci yok."), 1150), "Açık ihtar ve ihraç süreçleri");
+        }, surecler, bos: "Açık ihtar süreci yok."), 1150), "Açık ihtar ve ihraç süreçleri");
         return Dikey(16, ust, alt);
     }
 
@@ -168,7 +168,7 @@ public static class SfkRaporlar
         {
             new TabloSutunu("Tarih"), new TabloSutunu("Hareket no"), new TabloSutunu("Tür"), new TabloSutunu("Hisse"),
             new TabloSutunu("Devreden / çıkan"), new TabloSutunu("Devralan / giren"), new TabloSutunu("")
-        }, hareketler, bosMetin: "KOOPBİS'e girilmeyi bekleyen hareket yok."), 1050),
+        }, hareketler, bos: "KOOPBİS'e girilmeyi bekleyen hareket yok."), 1050),
             "KOOPBİS'e girilecek ortaklık hareketleri"));
 
         var ortaklar = new List<object[]>();
@@ -188,7 +188,7 @@ public static class SfkRaporlar
         {
             new TabloSutunu("Hisse"), new TabloSutunu("TCKN / VKN"), new TabloSutunu("Ad soyad / ünvan"),
             new TabloSutunu("Ortaklık (sahiplik) tarihi"), new TabloSutunu("Sermaye payı", sag: true), new TabloSutunu("Telefon")
-        }, ortaklar, bosMetin: "Kayıt bulunamadı."), 900), "Güncel ortak listesi",
+        }, ortaklar, bos: "Kayıt bulunamadı."), 900), "Güncel ortak listesi",
             Soluk("Excel için Ortaklar listesinde \"Excel'e Aktar\" kullanılabilir.")));
 
         var kurullar = new List<object[]>();
@@ -197,7 +197,7 @@ public static class SfkRaporlar
         // missing from the label map fall back to whatever Etiket returns for an unknown key.
         foreach (var o in app.Db.Satirlar("SELECT * FROM `ortak` WHERE `gorev` IS NOT NULL AND `gorev` <> 'yok' ORDER BY `gorev` ASC, `ad_soyad` ASC"))
             kurullar.Add(new object[] { Sfk.Etiket(gorevEtiket, o["gorev"]), o.Metin("ad_soyad"), o.Metin("tckn"), Tr.TarihBicim(o["gorev_baslangic"]) + " – " + Tr.TarihBicim(o["gorev_bitis"]) });
-        kok.Children.Add(Kart(Tablo(new[] { new TabloSutunu("Görev"), new TabloSutunu("Ad soyad"), new TabloSutunu("TCKN"), new TabloSutunu("Görev süresi") }, kurullar, bosMetin: "Kurul üyesi tanımlı değil."),
+        kok.Children.Add(Kart(Tablo(new[] { new TabloSutunu("Görev"), new TabloSutunu("Ad soyad"), new TabloSutunu("TCKN"), new TabloSutunu("Görev süresi") }, kurullar, bos: "Kurul üyesi tanımlı değil."),
             "Yönetim ve denetim kurulu"));
 
         var gk = new List<object[]>();
@@ -215,7 +215,7 @@ public static class SfkRaporlar
         kok.Children.Add(Kart(Tablo(new[]
         {
             new TabloSutunu("Toplantı"), new TabloSutunu("Tarih"), new TabloSutunu("Tür"), new TabloSutunu("Hazır / oy hakkı"), new TabloSutunu("KOOPBİS")
-        }, gk, bosMetin: "Genel kurul kaydı yok."), "Genel kurul bilgileri"));
+        }, gk, bos: "Genel kurul kaydı yok."), "Genel kurul bilgileri"));
         kok.Children.Add(Uyari("KOOPBİS'in açık bir veri aktarım arayüzü yoktur; bu liste elle giriş için hazır veridir. Girilen hareketleri \"Girildi\" olarak işaretleyin."));
         return kok;
     }
@@ -249,7 +249,7 @@ public static class SfkRaporlar
             ("Nakit ve banka", Tr.ParaBicim(f.Nakit)),
             ("Beklenen tahsilat", Tr.ParaBicim(f.Beklenen)),
             ("Finansman açığı", Kalin(Tr.ParaBicim(f.Acik)))
-        }), "Finansman özeti", Ui.Buton("Ek taksit hesabı", "hayalet", "hesap", () => Gezgin.Sayfa("borclandirma", new { alt = "finansman" }))));
+        }), "Finansman özeti", Ui.Buton("Ek taksit hesabı", "hayalet", "hesap", () => Gezgin.Sayfa("borclandirma", new { sekme = "finansman" }))));
         return kok;
     }
 
