@@ -66,7 +66,6 @@ public class Hata : Exception
 /// <summary>Şema doğrulaması hatası: alan → ileti.</summary>
 public class DogrulamaHatasi : Exception
 {
-    public DogrulamaHatasi(string mesaj) : this(new Dictionary<string, string> { [""] = mesaj }) { }
     public DogrulamaHatasi(IDictionary<string, string> hatalar) : base(string.Join(" ", hatalar.Values)) => Hatalar = hatalar;
     public IDictionary<string, string> Hatalar { get; }
 }
