@@ -274,7 +274,7 @@ public static partial class Sfk
         r["planlanan_ilerleme"] = Planlanan(app, tarih);
         if (eski != null && eski.Metin("onay_durumu") == "onaylandi") // onaylı rapor değiştirilmez; düzeltme yeni raporla yapılır (D9)
         {
-            foreach (string s in new[] { "kaba_insaat", "ince_isler", "tesisat", "cevre_duzenleme" })
+            foreach (string s in new[] { "gerceklesen_ilerleme", "kaba_insaat", "ince_isler", "tesisat", "cevre_duzenleme" })
                 if (Math.Abs(eski.Ondalik(s) - r.Ondalik(s)) > 0.001m)
                     throw new Hata("Onaylanmış raporun ilerleme yüzdeleri değiştirilemez; düzeltme için yeni rapor girin.");
             if (eski.Metin("rapor_tarihi") != r.Metin("rapor_tarihi") || r.Metin("onay_durumu") != "onaylandi")
