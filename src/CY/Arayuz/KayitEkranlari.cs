@@ -70,7 +70,7 @@ internal static class KayitEkranlari
     {
         var t = app.Sema.Tablo(tablo);
         var k = id is long i ? app.Bul(tablo, i) : null;
-        var girdiler = Girdiler(app, t, a => k != null ? k[a.Ad] : on.TryGetValue(a.Ad, out var v) ? v : Varsayilan(a));
+        var girdiler = Girdiler(app, t, a => k != null ? k[a.Ad] : on.TryGetValue(a.Ad, out var v) ? v : Uygulama.VarsayilanDeger(a));
         var govde = Ui.Dikey(10, girdiler.Select(g => g.Eleman).ToArray());
         var kalemler = new List<(long Id, List<Girdi> Girdiler, UIElement Kart)>();
         if (t.Kalemler is { } kt)
@@ -79,7 +79,7 @@ internal static class KayitEkranlari
             var panel = Ui.Dikey(10);
             void Ekle(Kayit? x)
             {
-                var g = Girdiler(app, kTablo, a => x != null ? x[a.Ad] : Varsayilan(a));
+                var g = Girdiler(app, kTablo, a => x != null ? x[a.Ad] : Uygulama.VarsayilanDeger(a));
                 FrameworkElement kart = null!;
                 kart = Ui.Kart(Ui.Dikey(8, g.Select(y => y.Eleman).ToArray()), null, Ui.Buton("Kaldır", "hayalet", "sil", () =>
                 {
@@ -166,13 +166,10 @@ internal static class KayitEkranlari
         return k;
     }
 
-    private static object? Varsayilan(AlanTanimi a) => a.Varsayilan switch { "bugun" => Tr.Bugun(), "simdi" => Tr.Simdi(), var v => v };
-
     private static string? Bosa(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
 
     private static string Yazi(Uygulama app, string tablo, AlanTanimi a, object? v) => Convert.ToString(v, Inv) is null or "" ? "" : a.Tur switch
     {
-        "ref" => app.GorunumAdi(a.Ref!, Cevir.Tam(v)),
         "para" => Tr.ParaBicim(v, "₺"),
         "tarih" => Tr.TarihBicim(v),
         "tarih_saat" => Tr.TarihSaatBicim(v),

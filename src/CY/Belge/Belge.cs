@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text;
 using CY.Veri;
 
@@ -121,5 +120,5 @@ public static class BelgeServisi
     /// <summary>Başlığı (kooperatif adı, başlık, alt başlık, tarih) kurulmuş boş bir belge verir.
     /// <paramref name="ek"/> ve <paramref name="secenek"/> çağıranlarda null/false'tur; kullanılmaz.</summary>
     public static BelgeYazici Yazici(Uygulama app, string baslik, string? altBaslik, object? ek, DateTime tarih, bool secenek) =>
-        new(app.Ayar("firma_adi"), baslik, altBaslik, Tr.TarihBicim(tarih.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
+        new(app.Ayar("firma_adi"), baslik, altBaslik, Tr.TarihBicim(tarih));
 }

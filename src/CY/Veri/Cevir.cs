@@ -12,6 +12,8 @@ public static class Cevir
         null or DBNull => "",
         string s => s,
         decimal d => OndalikMetin(d),
+        // SQLite REAL arrives as double: printed through decimal so that 0.1 + 0.2 reads "0.3".
+        double x when Math.Abs(x) < 1e15 => OndalikMetin((decimal)x),
         bool b => b ? "1" : "0",
         DateTime t => t.ToString(t.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss", Inv),
         IFormattable f => f.ToString(null, Inv),

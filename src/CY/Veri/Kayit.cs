@@ -12,7 +12,7 @@ public class Kayit
     public bool Iceriyor(string alan) => d.ContainsKey(alan);
     public bool Sil(string alan) => d.Remove(alan);
     /// <summary>Alanın metni (yoksa ""); sayılar kültürden bağımsız, double gereksiz haneler olmadan.</summary>
-    public string Metin(string alan) => MetinYap(this[alan]);
+    public string Metin(string alan) => Cevir.Metin(this[alan]);
     public string? MetinVeyaNull(string alan) => Metin(alan) is { Length: > 0 } m ? m : null;
     public long Tam(string alan) => Cevir.Tam(this[alan]);
     public decimal Ondalik(string alan) => Cevir.Ondalik(this[alan]);
@@ -24,8 +24,6 @@ public class Kayit
         string s => s.Trim().ToLowerInvariant() is "1" or "true" or "evet",
         var v => Cevir.Ondalik(v) != 0,
     };
-    // SQLite REAL arrives as double: printed through decimal so that 0.1 + 0.2 reads "0.3".
-    internal static string MetinYap(object? v) => v is double x && Math.Abs(x) < 1e15 ? Cevir.OndalikMetin((decimal)x) : Cevir.Metin(v);
     public Kayit Kopya()
     {
         var k = new Kayit();

@@ -244,7 +244,8 @@ public class Uygulama : IDisposable
     }
     private static bool Yok(object? v) => v is null || v is string s && s.Trim() == "";
     private static string TabloAdi(TabloTanimi t) => t.Tekil is { Length: > 0 } ? t.Tekil : t.Etiket is { Length: > 0 } ? t.Etiket : t.Ad;
-    private static object? VarsayilanDeger(AlanTanimi a) => a.Varsayilan switch
+    /// <summary>Şemadaki varsayılanın değeri: "bugun"/"simdi" o günün tarihi/zamanı, sayı ve evet/hayır türüne çevrilmiş.</summary>
+    internal static object? VarsayilanDeger(AlanTanimi a) => a.Varsayilan switch
     {
         "bugun" => a.Tur == "ay" ? Tr.Bugun()[..7] : Tr.Bugun(),
         "simdi" => Tr.Simdi(),
@@ -275,7 +276,7 @@ public class Uygulama : IDisposable
     private string Goster(string tablo, string alan, object? deger, bool derin)
     {
         var a = Sema.TabloBul(tablo)?.Alan(alan);
-        var metin = Kayit.MetinYap(deger);
+        var metin = Cevir.Metin(deger);
         return a?.Tur switch
         {
             "secim" => a.Secenekler.Find(s => s.Deger == metin)?.Metin ?? metin,

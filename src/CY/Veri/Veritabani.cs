@@ -44,7 +44,7 @@ public sealed class Veritabani : IDisposable
     }
     public long DegerTam(string sql, params object?[] parametreler) => Cevir.Tam(Deger(sql, parametreler));
     public decimal DegerOndalik(string sql, params object?[] parametreler) => Cevir.Ondalik(Deger(sql, parametreler));
-    public string? DegerMetin(string sql, params object?[] parametreler) => Deger(sql, parametreler) is { } v ? Kayit.MetinYap(v) : null;
+    public string? DegerMetin(string sql, params object?[] parametreler) => Deger(sql, parametreler) is { } v ? Cevir.Metin(v) : null;
     public List<object?> Kolon(string sql, params object?[] parametreler)
     {
         using var k = Komut(sql, parametreler);
