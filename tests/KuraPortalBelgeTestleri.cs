@@ -1,3 +1,4 @@
+using CY.Arayuz;
 using CY.Belge;
 using CY.Veri;
 using Xunit;
@@ -110,6 +111,44 @@ public class KuraPortalBelgeTestleri
             Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(bayt, 0, 4));
             Assert.True(bayt.Length > 2000, kod + " PDF çok kısa: " + bayt.Length);
         }
+    }
+
+    /// <summary>Hesaplanan alanlar şemada liste sütunudur, formda değildir; Listele doldurur, tutarı göremeyen role boş gelir.</summary>
+    [Fact]
+    public void HesaplananAlanlarListedeGorunur()
+    {
+        using var app = Kurulum.Demolu();
+        var sanal = new (string Tablo, string[] Alanlar)[]
+        {
+            ("ortak", ["tckn_maskeli", "aktif_hisse", "vadesi_gecmis"]), ("hisse", ["kalan_borc", "vadesi_gecmis", "gecikmis_taksit"]), ("ihtar", ["sayac", "guncel_borc"]),
+        };
+        foreach (var (tablo, alanlar) in sanal)
+        {
+            var liste = app.Sema.Tablo(tablo).Alanlar.Where(a => a.Liste).ToList();
+            var satirlar = app.Listele(tablo);
+            foreach (var ad in alanlar)
+            {
+                Assert.Contains(liste, a => a.Ad == ad && a.Sistem);
+                Assert.Contains(satirlar, s => s.Metin(ad) is not ("" or "0"));
+            }
+        }
+        Assert.DoesNotContain(app.Sema.Tablo("ortak").Alanlar, a => a.Ad == "tckn" && a.Liste);
+        Assert.True(app.GirisYap("teknik@demo.local", "Demo1234"));
+        Assert.All(app.Listele("hisse"), h => Assert.True(h.Bos("kalan_borc") && h.Bos("vadesi_gecmis")));
+    }
+
+    /// <summary>Liste "Excel'e Aktar": noktalı virgüllü, UTF-8 BOM'lu CSV; ayraç ya da tırnak içeren değer tırnaklanır.</summary>
+    [Fact]
+    public void ListeCsvOlarakYazilir()
+    {
+        using var app = Kurulum.Bos();
+        string? yol = null;
+        DisaAktar.Ac = y => yol = y;
+        try { DisaAktar.Csv(app, ["Ad soyad", "Not"], [["Şükrü Çağlar", "borç; ödendi"], ["İpek Öz", "\"acil\""]], "ortaklar-" + Guid.NewGuid().ToString("N")); }
+        finally { DisaAktar.Ac = null; }
+        Assert.Equal([0xEF, 0xBB, 0xBF], File.ReadAllBytes(yol!)[..3]);
+        Assert.Equal(["Ad soyad;Not", "Şükrü Çağlar;\"borç; ödendi\"", "İpek Öz;\"\"\"acil\"\"\""], File.ReadAllLines(yol!));
+        File.Delete(yol!);
     }
 
     /// <summary>İş 13: rolle açılan kullanıcı kendi parolasıyla girer; yazma izni şemadaki rolü izler, portal rolü okuyamaz.</summary>

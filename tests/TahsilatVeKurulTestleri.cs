@@ -189,6 +189,21 @@ public class TahsilatVeKurulTestleri
         Assert.Equal(5, app.Kalemler("toplanti", t.Id)[1].Tam("oy_disi"));
     }
 
+    /// <summary>Kimliği ve form alanlarıyla verilen kalem saklı satırının üstüne kurulur: ibra, kayıttaki oy_disi ile denetlenir.</summary>
+    [Fact]
+    public void DuzenlenenIbraKalemiSakliOyDisiIleDenetlenir()
+    {
+        using var app = Kurulum.Demolu();
+        var t = Gk(app, "birinci", 8, 2, Madde(1, "ibra", 3, 2));
+        // With a sixth board member the live count would leave 4 voters for the item's 5 votes.
+        app.Db.Sorgu("UPDATE `ortak` SET `gorev` = 'yk_uye' WHERE `id` = (SELECT MIN(`id`) FROM `ortak` WHERE `gorev` = 'yok')");
+        var form = Madde(1, "ibra", 3, 2);
+        form["id"] = app.Kalemler("toplanti", t.Id)[0].Id;
+        app.Kaydet("toplanti", new Kayit(), t.Id, [form], S);
+        var kalem = app.Kalemler("toplanti", t.Id)[0];
+        Assert.Equal((5, "kabul"), (kalem.Tam("oy_disi"), kalem.Metin("sonuc")));
+    }
+
     /// <summary>İş 8: nisap yoksa oylanan maddeler ertelenir; dörtte bir yukarı yuvarlanır; ikinci oturum nisabı YK+DK'nın iki katı.</summary>
     [Fact]
     public void NisapYoksaMaddelerErtelenir()

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -53,11 +54,12 @@ public abstract class FormAlani : Decorator
         Child = y;
     }
 
-    /// <summary>"1.234,56" ve "1234.56" okunur; boş ya da bozuk metin null.</summary>
+    /// <summary>"1.234,56", "1.200" (binlik noktalı) ve "1234.56" okunur; boş ya da bozuk metin null.</summary>
     protected static decimal? Coz(string s)
     {
         s = s.Replace("₺", "").Replace(" ", "");
         if (s.Contains(',')) s = s.Replace(".", "").Replace(',', '.');
+        else if (Regex.IsMatch(s, @"^-?\d{1,3}(\.\d{3})+$")) s = s.Replace(".", "");
         return decimal.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : null;
     }
 }

@@ -68,7 +68,7 @@ internal sealed class AnaPencere : Window
         Content = kok;
 
         app.Bildirildi += Bildirim;
-        KayitIslemleri.Degisti += (tablo, _) => { if (tablo == mevcut.Tablo) Yenile(); };
+        KayitIslemleri.Degisti += (tablo, _) => { if (tablo == mevcut.Tablo || mevcut.Tablo is null) Yenile(); };
         Goster("Pano", null, Pano);
     }
 

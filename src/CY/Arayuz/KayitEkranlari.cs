@@ -19,10 +19,11 @@ internal static class KayitEkranlari
         var yazilar = kayitlar.Select(k => alanlar.Select(a => Yazi(app, tablo, a, k[a.Ad])).ToArray()).ToList();
         var ara = new TextBox { Width = 320, HorizontalAlignment = HorizontalAlignment.Left };
         var kap = new Border();
+        List<int> Secili() => Enumerable.Range(0, kayitlar.Count)
+            .Where(i => string.Join(" ", yazilar[i]).Contains(ara.Text.Trim(), StringComparison.CurrentCultureIgnoreCase)).ToList();
         void Doldur()
         {
-            var sec = Enumerable.Range(0, kayitlar.Count)
-                .Where(i => string.Join(" ", yazilar[i]).Contains(ara.Text.Trim(), StringComparison.CurrentCultureIgnoreCase)).ToList();
+            var sec = Secili();
             // Cells are built anew on every filter: a WPF element cannot sit in two tables.
             kap.Child = Ui.GenisTablo(Ui.Tablo(alanlar.Select(a => new TabloSutunu(a.Etiket, a.Tur is "para" or "tam" or "ondalik" or "yuzde")),
                 sec.Select(i => alanlar.Select((a, j) => a.Tur == "secim" && yazilar[i][j] != "" ? Ui.SecimRozeti(app, tablo, a.Ad, kayitlar[i][a.Ad]) : (object?)yazilar[i][j])),
@@ -31,6 +32,8 @@ internal static class KayitEkranlari
         ara.TextChanged += (_, _) => Doldur();
         Doldur();
         var icerik = new SayfaIcerigi(Ui.Dikey(12, AnaPencere.Etiketli("Ara", ara), Ui.Kart(kap))) { AltBaslik = kayitlar.Count + " kayıt" };
+        icerik.Aksiyonlar.Add(Ui.Buton("Excel'e Aktar", "hayalet", "kaydet",
+            () => KayitIslemleri.Dene(app, () => DisaAktar.Csv(app, alanlar.Select(a => a.Etiket), Secili().Select(i => yazilar[i]), t.Etiket))));
         if (app.Kimlik.Izin(tablo, "yaz"))
             icerik.Aksiyonlar.Add(Ui.Buton("Yeni", "ana", "ekle", () => { if (Form(app, tablo, null, []) is long id) Gezgin.Ac(tablo, id); }));
         return icerik;

@@ -85,7 +85,14 @@ public class Uygulama : IDisposable
                 foreach (var v in Davranis.Varsayilanlar) if (v.Tablo == tablo && Yok(k[v.Alan])) k[v.Alan] = v.Deger(this);
                 foreach (var a in t.Alanlar) if (a.Varsayilan != null && Yok(k[a.Ad])) k[a.Ad] = VarsayilanDeger(a);
             }
-            var kalemler = kararlar?.ToList() ?? (eski != null && t.Kalemler != null ? Kalemler(tablo, eski.Id) : []);
+            var sakli = eski != null && t.Kalemler != null ? Kalemler(tablo, eski.Id) : [];
+            // An item given with its id reaches the hooks laid over its stored row, as the record itself does.
+            var kalemler = kararlar?.Select(x =>
+            {
+                if (sakli.Find(s => x.Id > 0 && s.Id == x.Id)?.Kopya() is not { } c) return x;
+                foreach (var a in x.Alanlar) c[a] = x[a];
+                return c;
+            }).ToList() ?? sakli;
             foreach (var o in Davranis.Onceler) if (o.Tablo == tablo) k = o.Once(k, eski, this, kalemler) ?? k;
 
             var hatalar = new Dictionary<string, string>();
