@@ -179,9 +179,11 @@ namespace SeffafKoop
                 olusan > 0
                     ? olusan + " satır tahsilata dönüştürüldü (" + Tr.ParaBicim(toplam) + ") ve borçlara FIFO ile dağıtıldı."
                       + (atlanan > 0 ? " " + atlanan + " mükerrer satır atlandı." : "")
+                    : atlanan > 0 ? atlanan + " mükerrer satır atlandı; bu satırlar daha önce tahsilata aktarılmış."
                     : "Aktarılacak satır seçilmedi.");
-            // When nothing was created, no change events are raised and the page is left as it is.
-            if (olusan == 0) return;
+            // When no row was created or skipped as a duplicate, no change events are raised and
+            // the page is left as it is.
+            if (olusan + atlanan == 0) return;
             KayitIslemleri.Duyur("tahsilat", 0);
             KayitIslemleri.Duyur("borc", 0);
             // The parameters are reset to the statement text alone, so after the refresh the

@@ -120,8 +120,10 @@ public sealed class SeffafKoopSektoru : ArayuzSektoru
         d.Varsayilan("ihtar", "sure_gun", app => app.SektorAyarTam("ihtar_sure_gun", 30));
         d.Sanal("ihtar", "sayac", (k, app) => Sfk.IhtarSayac(k));
         // The current debt is read live from the share summary, so it follows later payments
-        // rather than the amount at the time of notice. A notice without a share reads 0.
-        d.Sanal("ihtar", "guncel_borc", (k, app) => k.Bos("hisse_id") ? 0m : Sfk.HisseOzet(app, k.Tam("hisse_id")).VadesiGecmis);
+        // rather than the amount at the time of notice. A notice without a share reads 0; like the
+        // other debt amounts it stays empty for a viewer with neither a money role nor portal access.
+        d.Sanal("ihtar", "guncel_borc", (k, app) => !Sfk.ParaRolu(app) && !Sfk.PortalMu(app) ? (object?)null
+            : k.Bos("hisse_id") ? 0m : Sfk.HisseOzet(app, k.Tam("hisse_id")).VadesiGecmis);
         d.KaydetOnce("ihtar", (k, eski, app, kalemler) => Sfk.IhtarOnce(k, eski, app));
         d.KaydetSonra("ihtar", (k, eski, app, kalemler) => Sfk.IhtarSonra(k, eski, app));
         d.SatirRengi("ihtar", (k, app) =>

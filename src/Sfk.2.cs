@@ -219,6 +219,7 @@ public static partial class Sfk
         var h = Hisse(app, k.Tam("hisse_id")) ?? throw new Hata("Hisse bulunamadı.");
         string tur = k.Metin("tur");
         string tarih = Gun(k.Bos("tarih") ? Tr.Bugun() : k.Metin("tarih"));
+        k["tarih"] = tarih;
         long devreden = h.Tam("ortak_id");
         k["devreden_id"] = devreden != 0 ? devreden : null;
         // Derived fields are cleared so they cannot be supplied from input. Only processing fills

@@ -212,7 +212,7 @@ public static partial class Sfk
     /// zero here cannot tell a missing field from a stored zero.
     /// </summary>
     private static int TamSayiOku(string ad, ref br kaynak) =>
-        kaynak.e.TryGetProperty(ad, out var v) && v.TryGetInt32(out var i) ? i : 0;
+        kaynak.e.TryGetProperty(ad, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var i) ? i : 0;
     /// <summary>
     /// Yields null when the property is absent or is not a JSON string, so a number or null stored
     /// under the same name reads as missing.

@@ -100,7 +100,9 @@ public static partial class Sfk
                 var pt = pay[h.Id];
                 // Each month gets the rounded share pt / n; the last month takes pt - par*(n-1) so
                 // the months sum exactly to pt. Example: pt 100, n 3 gives 33.33, 33.33 and 33.34.
+                // Where rounding up would leave the last month negative, the share is cut instead.
                 var par = n > 0 ? Yuvarla(pt / n) : 0m;
+                if (par * (n - 1) > pt) par = Math.Round(pt / n, 2, MidpointRounding.ToZero);
                 var tutarlar = new List<(string, decimal)>();
                 for (int i = 0; i < n; i++) tutarlar.Add((aylar[i], i == n - 1 ? Yuvarla(pt - par * (n - 1)) : par));
                 satirlar.Add(new PlanSatiri { Hisse = h, Tutarlar = tutarlar, Toplam = n > 0 ? pt : 0 });
@@ -431,9 +433,9 @@ public static partial class Sfk
                 // Each entry is expected as [borc_id, amount]. Malformed entries are skipped, and
                 // a missing amount counts as 0. Invalid JSON as a whole yields an empty list.
                 if (e.ValueKind != JsonValueKind.Array || e.GetArrayLength() < 1) continue;
-                long bid = e[0].TryGetInt64(out long v) ? v : 0;
+                long bid = e[0].ValueKind == JsonValueKind.Number && e[0].TryGetInt64(out long v) ? v : 0;
                 var b = app.Db.Satir("SELECT * FROM `borc` WHERE `id` = ?", bid);
-                if (b is not null) sonuc.Add((b, e.GetArrayLength() > 1 && e[1].TryGetDecimal(out decimal d) ? d : 0m));
+                if (b is not null) sonuc.Add((b, e.GetArrayLength() > 1 && e[1].ValueKind == JsonValueKind.Number && e[1].TryGetDecimal(out decimal d) ? d : 0m));
             }
         }
         catch (JsonException) { }

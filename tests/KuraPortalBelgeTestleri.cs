@@ -55,6 +55,9 @@ public class KuraPortalBelgeTestleri
         // A stored result changed after the draw no longer reproduces and cannot be approved.
         app.Db.Sorgu("UPDATE `kura` SET `tohum` = '735520' WHERE `id` = ?", hazir);
         Assert.Contains("yeniden üretilemedi", Assert.Throws<Hata>(() => Sfk.KuraOnayla(app, hazir)).Message);
+        // So does a result whose order is stored as text.
+        app.Db.Sorgu("UPDATE `kura` SET `tohum` = ?, `sonuc_json` = ? WHERE `id` = ?", "735519", "[{\"Sira\":\"1\"}]", hazir);
+        Assert.Contains("yeniden üretilemedi", Assert.Throws<Hata>(() => Sfk.KuraOnayla(app, hazir)).Message);
         Assert.Equal(0, Say(app, "SELECT COUNT(*) FROM `bagimsiz_bolum` WHERE `tip` = 'k2' AND `tahsis_hisse_id` IS NOT NULL"));
     }
 
@@ -135,6 +138,7 @@ public class KuraPortalBelgeTestleri
         Assert.DoesNotContain(app.Sema.Tablo("ortak").Alanlar, a => a.Ad == "tckn" && a.Liste);
         Assert.True(app.GirisYap("teknik@demo.local", "Demo1234"));
         Assert.All(app.Listele("hisse"), h => Assert.True(h.Bos("kalan_borc") && h.Bos("vadesi_gecmis")));
+        Assert.All(app.Listele("ihtar"), i => Assert.True(i.Bos("guncel_borc")));
     }
 
     /// <summary>Liste "Excel'e Aktar": noktalı virgüllü, UTF-8 BOM'lu CSV; ayraç ya da tırnak içeren değer tırnaklanır.</summary>
