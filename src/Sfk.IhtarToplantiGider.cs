@@ -6,14 +6,14 @@ namespace SeffafKoop;
 
 public static partial class Sfk
 {
-    // ============================== İhtar süreci (D10–D11) ==============================
+    // ============================== İhtar süreci ==============================
 
     /// <summary>ihtar kaydedildi: hissenin durumu ihtar aşamasına göre "ihraç sürecinde" yapılır ya da eski durumuna döner.</summary>
     public static void IhtarSonra(Kayit k, Kayit eski, Uygulama app)
     {
         Kayit hisse = Hisse(app, k.Tam("hisse_id"));
         if (hisse == null || hisse.Bos("ortak_id")) return;
-        // İhraç aşamasındaki aktif/tahsisli hisse "ihraç sürecinde" olur; aşama bunun dışına çıkarsa eski durum geri gelir (G7, D10).
+        // İhraç aşamasındaki aktif/tahsisli hisse "ihraç sürecinde" olur; aşama bunun dışına çıkarsa eski durum geri gelir.
         bool ihrac = IhracAsamalari.Contains(k.Metin("asama"))
                      && hisse.Metin("durum") is "aktif" or "tahsisli";
         if (ihrac)
@@ -22,7 +22,7 @@ public static partial class Sfk
             app.Db.Guncelle("hisse", new Kayit { ["durum"] = hisse.Bos("tahsisli_bolum_id") ? "aktif" : "tahsisli" }, hisse.Id);
     }
 
-    /// <summary>Hisse ödeme yaptı: vadesi geçmiş borç kalmadıysa açık ihtarlar kapatılır; ihraç aşamasındakiler için uyarı verilir. D10, G18.</summary>
+    /// <summary>Hisse ödeme yaptı: vadesi geçmiş borç kalmadıysa açık ihtarlar kapatılır; ihraç aşamasındakiler için uyarı verilir.</summary>
     public static void IhtarOdemeKontrol(Uygulama app, long hisseId)
     {
         var acik = app.Db.Satirlar(
@@ -41,7 +41,7 @@ public static partial class Sfk
                 app.KayitEkle("guncelle", "ihtar", r.Id, "Vadesi geçmiş borç ödendi; ihtar süreci kendiliğinden kapandı.");
             }
             else
-                app.Bildir("uyari", "Hissenin vadesi geçmiş borcu kapandı ancak ihraç kararı verilmiş bir süreç var; sürecin kapanması için YK'nın geri alma kararı gerekir."); // D15
+                app.Bildir("uyari", "Hissenin vadesi geçmiş borcu kapandı ancak ihraç kararı verilmiş bir süreç var; sürecin kapanması için YK'nın geri alma kararı gerekir.");
         }
     }
 
@@ -67,7 +67,7 @@ public static partial class Sfk
         return "";
     }
 
-    /// <summary>"Temerrüt listesi" adayları: vadesi geçmiş borcu olan ve açık ihtarı bulunmayan ortaklı hisseler (G5, D10, D20).</summary>
+    /// <summary>"Temerrüt listesi" adayları: vadesi geçmiş borcu olan ve açık ihtarı bulunmayan ortaklı hisseler.</summary>
     public static List<(Kayit Hisse, HisseOzeti Ozet)> IhtarAdaylari(Uygulama app)
     {
         long esik = app.SektorAyarTam("ihtar_esik_taksit", 3);
@@ -89,7 +89,7 @@ public static partial class Sfk
         return liste;
     }
 
-    // ============================== Oy ve merkez karar yeter sayısı (D13–D14) ==============================
+    // ============================== Oy ve merkez karar yeter sayısı ==============================
 
     /// <summary>Oy hakkı olan ortak SAYISI: ortaklığı devam eden hissesi bulunan farklı ortaklar.</summary>
     public static long OyHakli(Uygulama app)
@@ -102,7 +102,7 @@ public static partial class Sfk
     public static long KurulUyesi(Uygulama app, params string[] gorevler)
         => app.Db.DegerTam("SELECT COUNT(*) FROM `ortak` WHERE `gorev` IN (" + In(gorevler) + ")");
 
-    /// <summary>toplanti_karar kaydedilmeden: çağrı/başvuru son gün bilgisi, oy hakkı, nısap ve madde doğrulamaları (D13).</summary>
+    /// <summary>toplanti_karar kaydedilmeden: çağrı/başvuru son gün bilgisi, oy hakkı, nısap ve madde doğrulamaları.</summary>
     public static Kayit ToplantiOnce(Kayit k, Kayit eski, Uygulama app, List<Kayit> kalemler)
     {
         bool gk = Gk.Contains(k.Metin("tur"));
@@ -176,7 +176,7 @@ public static partial class Sfk
             katilan = k.Tam("katilan_uye");
         }
 
-        long kurulKatilan = KurulUyesi(app, "yk_baskan", "yk_uye"); // ibrada YK üyeleri oy kullanamaz (D13)
+        long kurulKatilan = KurulUyesi(app, "yk_baskan", "yk_uye"); // ibrada YK üyeleri oy kullanamaz
         int i = 0;
         foreach (Kayit t in kalemler ?? new List<Kayit>())
         {
@@ -195,7 +195,7 @@ public static partial class Sfk
         return k;
     }
 
-    /// <summary>Toplantı kaydedildiyse: kalem sonuçları nısap ve madde esaslarıyla hesaplanır (D13).</summary>
+    /// <summary>Toplantı kaydedildiyse: kalem sonuçları nısap ve madde esaslarıyla hesaplanır.</summary>
     public static void ToplantiSonra(Kayit k, Kayit eski, Uygulama app)
     {
         bool gk = Gk.Contains(k.Metin("tur"));
@@ -228,7 +228,7 @@ public static partial class Sfk
         }
     }
 
-    /// <summary>Karar bir yerde (ortaklık hareketi / gider / hakediş) kullanılmışsa karar defterinden silinemez (D13).</summary>
+    /// <summary>Karar bir yerde (ortaklık hareketi / gider / hakediş) kullanılmışsa karar defterinden silinemez.</summary>
     public static void ToplantiSilOnce(Kayit k, Uygulama app)
     {
         var kararIdler = app.Db.KolonTam("SELECT `id` FROM `toplanti_karar` WHERE `toplanti_id` = ?", k.Id);
@@ -243,7 +243,7 @@ public static partial class Sfk
             throw new Hata("Kararları ortaklık hareketi, gider ya da borçlandırmaya dayanak olan toplantı silinemez (karar defteri bütünlüğü).");
     }
 
-    // ============================== Planlanan ilerleme eğrisi + harcama onayı (D4, D9) ==============================
+    // ============================== Planlanan ilerleme eğrisi + harcama onayı ==============================
 
     /// <summary>Planlanan ilerleme (%): S-eğrisi — F = 3t² − 2t³, t = geçen gün / toplam gün; planlanan bitiş aşılırsa %100.</summary>
     public static decimal? Planlanan(Uygulama app, string? tarih)
@@ -272,7 +272,7 @@ public static partial class Sfk
     {
         string tarih = Gun(r.Bos("rapor_tarihi") ? Tr.Bugun() : r.Metin("rapor_tarihi"));
         r["planlanan_ilerleme"] = Planlanan(app, tarih);
-        if (eski != null && eski.Metin("onay_durumu") == "onaylandi") // onaylı rapor değiştirilmez; düzeltme yeni raporla yapılır (D9)
+        if (eski != null && eski.Metin("onay_durumu") == "onaylandi") // onaylı rapor değiştirilmez; düzeltme yeni raporla yapılır
         {
             foreach (string s in new[] { "gerceklesen_ilerleme", "kaba_insaat", "ince_isler", "tesisat", "cevre_duzenleme" })
                 if (Math.Abs(eski.Ondalik(s) - r.Ondalik(s)) > 0.001m)
@@ -281,7 +281,7 @@ public static partial class Sfk
                 throw new Hata("Onaylanmış raporun tarihi ve onay durumu değiştirilemez.");
         }
         // Bir önceki onaylı rapor (kendisi hariç). Gerçekleşen ilerleme ondan düşük girilirse
-        // açıklama (özet) zorunlu (D4, D9).
+        // açıklama (özet) zorunlu.
         Kayit? onceki = app.Db.Satir("SELECT `gerceklesen_ilerleme` FROM `ilerleme_raporu` WHERE `onay_durumu` = 'onaylandi' AND `rapor_tarihi` < ? AND `id` <> ? " +
                                      "ORDER BY `rapor_tarihi` DESC LIMIT 1", tarih, eski?.Id ?? 0);
         // A drop of up to 0.05 points from the previous approved report is tolerated without an
@@ -301,14 +301,14 @@ public static partial class Sfk
         }
         else
         {
-            r["portalda_yayinla"] = 0; // onaysız rapor portala açılmaz (D14)
+            r["portalda_yayinla"] = 0; // onaysız rapor portala açılmaz
             r["onaylayan"] = null;
             r["onay_tarihi"] = null;
         }
         return r;
     }
 
-    /// <summary>Gider sınıflandırma + toplam/kümülatif/oran (D4) + fiziksel ilerleme karşılaştırması (belirsizlik #2).</summary>
+    /// <summary>Gider sınıflandırma + toplam/kümülatif/oran + fiziksel ilerleme karşılaştırması.</summary>
     public static Kayit GiderOnce(Kayit g, Kayit? eski, Uygulama app)
     {
         if (g.Bos("sinif"))
@@ -322,7 +322,7 @@ public static partial class Sfk
             decimal onceki = app.Db.DegerOndalik("SELECT COALESCE(SUM(`matrah`),0) FROM `gider` WHERE `gider_turu` = 'yuklenici_hakedis' AND `durum` <> 'iptal' AND `id` <> ?", eski?.Id ?? 0);
             decimal kumulatif = Yuvarla(onceki + g.Ondalik("matrah"), 2);
             g["kumulatif_hakedis"] = kumulatif;
-            // Kümülatif hakediş sözleşme bedelinin %110'unu aşamaz (D4, T-16).
+            // Kümülatif hakediş sözleşme bedelinin %110'unu aşamaz.
             decimal sozlesme = app.SektorAyarOndalik("sozlesme_bedeli", 0m);
             if (sozlesme > 0m)
             {
@@ -344,7 +344,7 @@ public static partial class Sfk
                 }
             }
         }
-        // Onay eşiği üstü harcamalarda YK kararı zorunlu (G4, D16). 0 = devre dışı.
+        // Onay eşiği üstü harcamalarda YK kararı zorunlu. 0 = devre dışı.
         decimal esik = app.SektorAyarOndalik("harcama_onay_esigi", 0m);
         // The threshold is compared with the VAT-inclusive total, not the base amount.
         if (esik > 0 && toplam > esik && g.Metin("durum") is "onaylandi" or "odendi")
@@ -363,7 +363,7 @@ public static partial class Sfk
             "SELECT COALESCE(SUM(`toplam`),0) FROM `gider` WHERE `sinif` = ? AND `durum` IN ('onay_bekliyor','onaylandi','odendi')", sinif);
 
         string bugun = Tr.Bugun();
-        // Bütçeden, onay bekleyen/onaylı/ödenmiş giderler düşülerek kalan bütçe bulunur (D17).
+        // Bütçeden, onay bekleyen/onaylı/ödenmiş giderler düşülerek kalan bütçe bulunur.
         decimal butceInsaat = app.SektorAyarOndalik("butce_insaat", 0m);
         decimal butceYonetim = app.SektorAyarOndalik("butce_yonetim", 0m);
         decimal gInsaat = Gider("insaat_maliyeti"), gYonetim = Gider("genel_yonetim_gideri");
@@ -392,7 +392,7 @@ public static partial class Sfk
             Yuvarla(butceKalan + taahhut - kasa - beklenen, 2));
     }
 
-    /// <summary>Ek taksit hesabı (D17): T = açık × (1 + %emniyet).
+    /// <summary>Ek taksit hesabı: T = açık × (1 + %emniyet).
     /// Hisseye düşen = T × katsayı / toplam katsayı (pasif hisseler dahil).</summary>
     public static EkTaksitHesabi EkTaksit(Uygulama app, decimal acik, decimal emniyet, int taksit)
     {

@@ -264,7 +264,7 @@ public class TahsilatVeKurulTestleri
         Assert.Contains("açıklama (özet)", Mesaj(() => app.Kaydet("ilerleme_raporu", Sonraki(79.94m))));
         app.Kaydet("ilerleme_raporu", Sonraki(70m, "Önceki ölçüm hatalıydı."), null, null, S);
 
-        // The approved headline figure is frozen too ("onaylı rapor değiştirilmez", D9).
+        // The approved headline figure is frozen too ("onaylı rapor değiştirilmez").
         Assert.Contains("değiştirilemez", Mesaj(() => app.Kaydet("ilerleme_raporu", new Kayit { ["gerceklesen_ilerleme"] = 85 }, id)));
     }
 }
