@@ -470,7 +470,7 @@ public static class BorclandirmaSayfasi
         foreach (var s in plan.Satirlar)
         {
             var h = s.Hisse;
-            var tutarl = s.Tutarlar.Select(x => x.Item2).ToList();
+            var tutarl = s.Tutarlar.Select(x => x.Tutar).ToList();
             // tabloSatir.Count is read before Add, so it equals the index the row about to be
             // added will get.
             if (s.Mukerrer.Count > 0) mukerrerSatirlar.Add(tabloSatir.Count);

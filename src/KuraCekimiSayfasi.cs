@@ -128,10 +128,10 @@ public static class KuraCekimiSayfasi
             {
                 var de = d.Disarida.Select(x =>
                 {
-                    string ortak = Sfk.OrtakAdi(app, x.Item1["ortak_id"]);
+                    string ortak = Sfk.OrtakAdi(app, x.Hisse["ortak_id"]);
                     // An empty owner name is shown as a placeholder so the row still reads
                     // clearly.
-                    return new object[] { x.Item1.Metin("hisse_no"), ortak.Length > 0 ? ortak : "— boş —", x.Item2 };
+                    return new object[] { x.Hisse.Metin("hisse_no"), ortak.Length > 0 ? ortak : "— boş —", x.Neden };
                 }).ToList();
                 kol.Children.Add(Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Hisse"), new TabloSutunu("Ortak"), new TabloSutunu("Kuraya alınmama nedeni", false, "*", 0d, true) }, de), "Kuraya alınmayan hisseler"));
             }

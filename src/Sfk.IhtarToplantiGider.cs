@@ -124,14 +124,14 @@ public static partial class Sfk
                 uyarilar.Add("Çağrı ile toplantı arasında " + Tr.GunFarki(k.Metin("cagri_tarihi"), tarih) + " gün var; en az " + egunGk + " gün olmalı (kararlar iptal riski taşır).");
             if (!k.Bos("bakanlik_basvuru_tarihi") && Tr.GunFarki(k.Metin("bakanlik_basvuru_tarihi"), tarih) < egunBk)
                 uyarilar.Add("Bakanlık temsilcisi başvurusu toplantıdan " + Tr.GunFarki(k.Metin("bakanlik_basvuru_tarihi"), tarih) + " gün önce yapılmış; en az " + egunBk + " gün önce yapılmalı.");
-            if (k.Bos("cagri_tarihi") && String.CompareOrdinal(Tr.Bugun(), sonGk) > 0)
+            if (k.Bos("cagri_tarihi") && string.CompareOrdinal(Tr.Bugun(), sonGk) > 0)
                 uyarilar.Add("Çağrı son günü (" + Tr.TarihBicim(sonGk) + ") geçti ve çağrı tarihi girilmemiş.");
-            if (k.Bos("bakanlik_basvuru_tarihi") && String.CompareOrdinal(Tr.Bugun(), sonBk) > 0)
+            if (k.Bos("bakanlik_basvuru_tarihi") && string.CompareOrdinal(Tr.Bugun(), sonBk) > 0)
                 uyarilar.Add("Bakanlık temsilcisi başvuru son günü (" + Tr.TarihBicim(sonBk) + ") geçti ve başvuru tarihi girilmemiş.");
 
             // Dates are compared as strings, which orders correctly only while they share a
             // fixed-width year-month-day form.
-            if (String.CompareOrdinal(tarih, Tr.Bugun()) >= 0) // toplantı bugün ya da gelecekte
+            if (string.CompareOrdinal(tarih, Tr.Bugun()) >= 0) // toplantı bugün ya da gelecekte
             {
                 long bekleyen = app.Db.DegerTam("SELECT COUNT(*) FROM `ortaklik_hareketi` WHERE `koopbis_durum` = 'bekliyor'");
                 if (bekleyen > 0)
@@ -139,7 +139,7 @@ public static partial class Sfk
             }
             // The eligible-voter count is refreshed for meetings today or later; for past meetings
             // a stored value is kept so the record reflects the list at that time.
-            if (String.CompareOrdinal(tarih, Tr.Bugun()) >= 0 || k.Bos("oy_hakli_ortak"))
+            if (string.CompareOrdinal(tarih, Tr.Bugun()) >= 0 || k.Bos("oy_hakli_ortak"))
                 k["oy_hakli_ortak"] = OyHakli(app);
 
             long hazir = k.Tam("hazir_asaleten"), vekalet = k.Tam("hazir_vekaleten");
@@ -191,7 +191,7 @@ public static partial class Sfk
                 throw new Hata(i + ". madde: kullanılan oy (" + kullanilan + ") oy kullanabilecek katılımcı sayısını (" + Math.Max(0, oySahibi) + ") aşıyor" + (ibra ? " — ibrada YK üyeleri oy kullanamaz" : "") + ".");
         }
 
-        k["usul_uyarisi"] = uyarilar.Count > 0 ? String.Join(" ", uyarilar) : null;
+        k["usul_uyarisi"] = uyarilar.Count > 0 ? string.Join(" ", uyarilar) : null;
         return k;
     }
 
@@ -233,7 +233,7 @@ public static partial class Sfk
     {
         var kararIdler = app.Db.KolonTam("SELECT `id` FROM `toplanti_karar` WHERE `toplanti_id` = ?", k.Id);
         if (kararIdler.Count == 0) return;
-        string inL = String.Join(",", kararIdler);
+        string inL = string.Join(",", kararIdler);
         // A meeting whose decisions back a membership movement, expense or accrual cannot be
         // deleted, so the decision record stays intact.
         long baglayan = app.Db.DegerTam("SELECT COUNT(*) FROM `ortaklik_hareketi` WHERE `yk_karar_id` IN (" + inL + ")")
@@ -250,7 +250,7 @@ public static partial class Sfk
     {
         string baslangic = Metin(app.SektorAyar("insaat_baslangic", ""));
         string bitis = Metin(app.SektorAyar("planlanan_bitis", ""));
-        if (baslangic.Length == 0 || bitis.Length == 0 || String.CompareOrdinal(bitis, baslangic) <= 0) return null;
+        if (baslangic.Length == 0 || bitis.Length == 0 || string.CompareOrdinal(bitis, baslangic) <= 0) return null;
         // t is clamped to 0..1, so dates before the start give 0% and after the planned end give
         // 100%. Example: at half the duration t = 0.5 and F = 3·0.25 − 2·0.125 = 0.5, i.e. 50%.
         decimal t = Math.Max(0m, Math.Min(1m, (decimal)Tr.GunFarki(baslangic, tarih)

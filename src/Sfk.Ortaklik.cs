@@ -74,10 +74,10 @@ public static partial class Sfk
         {
             // A combined unit count of zero or less disables the share-count limit. Otherwise,
             // with 40 homes and 10 shops, the 51st card is refused.
-            long toplamDa = app.SektorAyarTam("toplam_konut") + app.SektorAyarTam("toplam_isyeri");
+            long toplamBolum = app.SektorAyarTam("toplam_konut") + app.SektorAyarTam("toplam_isyeri");
             long hisseSayisi = app.Db.DegerTam("SELECT COUNT(*) FROM `hisse`");
-            if (toplamDa > 0 && hisseSayisi >= toplamDa)
-                throw new Hata($"Hisse sayısı yapılacak bağımsız bölüm sayısını ({toplamDa}) aşamaz (Ayarlar › toplam konut + işyeri).");
+            if (toplamBolum > 0 && hisseSayisi >= toplamBolum)
+                throw new Hata($"Hisse sayısı yapılacak bağımsız bölüm sayısını ({toplamBolum}) aşamaz (Ayarlar › toplam konut + işyeri).");
             bool sahipli = !h.Bos("ortak_id");
             h["durum"] = sahipli ? "aktif" : "bos_yedek";
             // An owned new card takes its first-admission date as the ownership date, or today
@@ -100,11 +100,11 @@ public static partial class Sfk
         if (Math.Abs(eski.Ondalik("katsayi") - h.Ondalik("katsayi")) > 0.0005m
             && (h.Bos("katsayi_karar_id") || h.Tam("katsayi_karar_id") == eski.Tam("katsayi_karar_id")))
             throw new Hata("Katsayı değişikliği için yeni bir dayanak karar seçilmelidir (değişiklik işlem kaydına yazılır).");
-        bool sahipli2 = !h.Bos("ortak_id");
-        if (sahipli2 && BosDurumlar.Contains(h.Metin("durum"))) throw new Hata("Sahibi olan hisse boş/yedek durumuna alınamaz; çıkış için ortaklık hareketi girin.");
+        bool sahibiVar = !h.Bos("ortak_id");
+        if (sahibiVar && BosDurumlar.Contains(h.Metin("durum"))) throw new Hata("Sahibi olan hisse boş/yedek durumuna alınamaz; çıkış için ortaklık hareketi girin.");
         // An unowned card may only move into an empty status. Any other requested status is
         // reverted to the stored one.
-        if (!sahipli2 && !BosDurumlar.Contains(h.Metin("durum"))) h["durum"] = eski["durum"];
+        if (!sahibiVar && !BosDurumlar.Contains(h.Metin("durum"))) h["durum"] = eski["durum"];
         // The payment code, allocated unit and advance balance always come from stored values or
         // the old share number, so edits to those fields are discarded.
         h["odeme_kodu"] = OdemeKodu(app, eski.Metin("hisse_no"));
@@ -319,8 +319,8 @@ public static partial class Sfk
             }
             return;
         }
-        var ha = Hisse(app, hid);
-        if (ha is null) return;
+        var hisse = Hisse(app, hid);
+        if (hisse is null) return;
         string tarih = Gun(k.Metin("tarih"));
         switch (k.Metin("tur"))
         {
@@ -330,7 +330,7 @@ public static partial class Sfk
             case "bos_hisseye_kabul":
                 var guncel = new Kayit { ["ortak_id"] = k.Tam("devralan_id"), ["sahiplik_tarihi"] = tarih };
                 // An active or allocated status is kept, and only empty statuses become "aktif".
-                if (BosDurumlar.Contains(ha.Metin("durum"))) guncel["durum"] = "aktif";
+                if (BosDurumlar.Contains(hisse.Metin("durum"))) guncel["durum"] = "aktif";
                 app.Db.Guncelle("hisse", guncel, hid);
                 if (k.Metin("tur") == "bos_hisseye_kabul")
                 {
@@ -351,7 +351,7 @@ public static partial class Sfk
                 break;
             case "cikis":
             case "ihrac":
-                CikisUygula(app, k, ha);
+                CikisUygula(app, k, hisse);
                 break;
         }
     }

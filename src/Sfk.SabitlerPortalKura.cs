@@ -173,7 +173,7 @@ public static partial class Sfk
     public sealed class PlanSatiri
     {
         public required Kayit Hisse { get; init; }
-        public required List<(string Borc, decimal Tutar)> Tutarlar { get; init; }
+        public required List<(string Ay, decimal Tutar)> Tutarlar { get; init; }
         public decimal Toplam { get; init; }
         public List<string> Mukerrer { get; } = [];
     }
@@ -211,14 +211,14 @@ public static partial class Sfk
     /// Falls back to 0 when the property is absent, not a number, or outside the Int32 range, so a
     /// zero here cannot tell a missing field from a stored zero.
     /// </summary>
-    private static int TamSayiOku(string ad, ref br kaynak) =>
-        kaynak.e.TryGetProperty(ad, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var i) ? i : 0;
+    private static int TamSayiOku(string ad, JsonElement kaynak) =>
+        kaynak.TryGetProperty(ad, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var i) ? i : 0;
     /// <summary>
     /// Yields null when the property is absent or is not a JSON string, so a number or null stored
     /// under the same name reads as missing.
     /// </summary>
-    private static string? MetinOku(string ad, ref br kaynak) =>
-        kaynak.e.TryGetProperty(ad, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+    private static string? MetinOku(string ad, JsonElement kaynak) =>
+        kaynak.TryGetProperty(ad, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
     // --- Kura (SK-KURA-1) ve bağımsız bölüm tahsisi ---
 
@@ -408,13 +408,10 @@ public static partial class Sfk
             foreach (var e in dok.RootElement.EnumerateArray())
             {
                 if (e.ValueKind != JsonValueKind.Object) continue;
-                var k = new br { e = e };
-                liste.Add(new(TamSayiOku("Sira", ref k), MetinOku("Hisse", ref k)!, MetinOku("Bolum", ref k)!, TamSayiOku("Oncelikli", ref k)));
+                liste.Add(new(TamSayiOku("Sira", e), MetinOku("Hisse", e)!, MetinOku("Bolum", e)!, TamSayiOku("Oncelikli", e)));
             }
         }
         catch (JsonException) { }
         return liste;
     }
-
-    private struct br { public JsonElement e; }
 }

@@ -348,14 +348,14 @@ public static partial class Sfk
         string bugun = Tr.Bugun();
         // The overdue-instalment count uses due dates older than today minus the tolerance days
         // (default 5). The overdue amount uses today.
-        string toleransKalsin = Tr.TarihEkle(bugun, -(int)Cevir.Tam(app.SektorAyar("gecikme_tolerans_gun", 5)), "day");
+        string toleransSiniri = Tr.TarihEkle(bugun, -(int)Cevir.Tam(app.SektorAyar("gecikme_tolerans_gun", 5)), "day");
         var r = app.Db.Satir(
             "SELECT COALESCE(SUM(`tutar`),0) AS t, COALESCE(SUM(COALESCE(`odenen`,0)),0) AS o, "
             + "COALESCE(SUM(CASE WHEN `vade_tarihi` < ? THEN `tutar` - COALESCE(`odenen`,0) ELSE 0 END),0) AS vg, "
             + "COALESCE(SUM(CASE WHEN `vade_tarihi` < ? AND `tur` IN (" + In(Anapara) + ") AND `tutar` - COALESCE(`odenen`,0) > 0.004 THEN 1 ELSE 0 END),0) AS gs, "
             + "MIN(CASE WHEN `tutar` - COALESCE(`odenen`,0) > 0.004 AND `vade_tarihi` < ? THEN `vade_tarihi` END) AS eski "
             + "FROM `borc` WHERE `hisse_id` = ? AND `durum` <> 'iptal'",
-            bugun, toleransKalsin, bugun, hisseId) ?? new();
+            bugun, toleransSiniri, bugun, hisseId) ?? new();
         decimal avans = app.Db.DegerOndalik("SELECT COALESCE(`avans_bakiye`,0) FROM `hisse` WHERE `id` = ?", hisseId);
         decimal toplam = Yuvarla(r.Ondalik("t")), odenen = Yuvarla(r.Ondalik("o"));
         string eski = r.Metin("eski");
@@ -503,18 +503,18 @@ public static partial class Sfk
         if (asama == "noter_ihtari" && k.Bos("teblig_tarihi")) throw new Hata("Noter ihtarı aşaması için tebliğ tarihi girilmelidir (süre tebliğden başlar).");
         // The stage moves to "sure_doldu" once today is past the period end and overdue debt
         // remains.
-        if (asama == "noter_ihtari" && sureBitis != null && String.CompareOrdinal(bugun, sureBitis) > 0 && ozet.VadesiGecmis > 0.004m) asama = "sure_doldu";
+        if (asama == "noter_ihtari" && sureBitis != null && string.CompareOrdinal(bugun, sureBitis) > 0 && ozet.VadesiGecmis > 0.004m) asama = "sure_doldu";
         if (IhracAsamalari.Contains(asama))
         {
             // Expulsion is allowed only when today is strictly after the period end, and it needs
             // an accepted expulsion decision.
-            if (sureBitis is null || String.CompareOrdinal(sureBitis, bugun) >= 0) throw new Hata("İhtar süresi dolmadan ihraç aşamasına geçilemez" + (sureBitis != null ? " (süre bitişi: " + Tr.TarihBicim(sureBitis) + ")." : " (önce noter ihtarı tebliğ tarihi girilmelidir)."));
+            if (sureBitis is null || string.CompareOrdinal(sureBitis, bugun) >= 0) throw new Hata("İhtar süresi dolmadan ihraç aşamasına geçilemez" + (sureBitis != null ? " (süre bitişi: " + Tr.TarihBicim(sureBitis) + ")." : " (önce noter ihtarı tebliğ tarihi girilmelidir)."));
             KararKontrol(app, k["ihrac_karar_id"], new[] { "ihrac" }, "İhraç aşaması");
         }
         if ((asama == "ihrac_teblig" || asama == "kesinlesti") && k.Bos("ihrac_teblig_tarihi")) throw new Hata("İhraç tebliğ tarihi girilmelidir (itiraz süresi tebliğden başlar).");
         // After the appeal deadline passes, "ihrac_teblig" becomes "kesinlesti" by itself.
-        if (asama == "ihrac_teblig" && itSon != null && String.CompareOrdinal(bugun, itSon) > 0) asama = "kesinlesti";
-        if (asama == "kesinlesti" && itSon != null && String.CompareOrdinal(bugun, itSon) <= 0) throw new Hata("İtiraz süresi (" + Tr.TarihBicim(itSon) + ") dolmadan ihraç kesinleşmiş sayılamaz.");
+        if (asama == "ihrac_teblig" && itSon != null && string.CompareOrdinal(bugun, itSon) > 0) asama = "kesinlesti";
+        if (asama == "kesinlesti" && itSon != null && string.CompareOrdinal(bugun, itSon) <= 0) throw new Hata("İtiraz süresi (" + Tr.TarihBicim(itSon) + ") dolmadan ihraç kesinleşmiş sayılamaz.");
         // Only existing records close by payment, and only when no overdue debt is left.
         if (eski is not null && IhtarOdemeyleKapanir.Contains(asama) && ozet.VadesiGecmis <= 0.004m) asama = "odendi_kapandi";
         k["asama"] = asama;

@@ -91,8 +91,8 @@ public static partial class Sfk
                 if (Math.Abs(fark) > 0.001m)
                 {
                     decimal enb = pay.Values.Max();
-                    long ad = sira.First(id => pay[id] == enb);
-                    pay[ad] = Yuvarla(pay[ad] + fark);
+                    long hid = sira.First(id => pay[id] == enb);
+                    pay[hid] = Yuvarla(pay[hid] + fark);
                 }
             }
             foreach (var h in hl)
@@ -130,13 +130,13 @@ public static partial class Sfk
             var isaret = string.Join(",", aylar.Select(_ => "?"));
             // The key is "hisse_id|donem", for example "42|2026-06". It matches a plan row only
             // when both the hisse and the month already carry a non-cancelled debt of this type.
-            var var = new HashSet<string>(StringComparer.Ordinal);
+            var mevcut = new HashSet<string>(StringComparer.Ordinal);
             foreach (var b in app.Db.Satirlar(
                 "SELECT `hisse_id`, `donem` FROM `borc` WHERE `tur` = ? AND `durum` <> 'iptal' AND `donem` IN (" + isaret + ")", arglar))
-                var.Add(b.Tam("hisse_id").ToString(Inv) + "|" + b.Metin("donem"));
+                mevcut.Add(b.Tam("hisse_id").ToString(Inv) + "|" + b.Metin("donem"));
             foreach (var s in satirlar)
                 foreach (var a in aylar)
-                    if (var.Contains(s.Hisse.Id.ToString(Inv) + "|" + a)) { s.Mukerrer.Add(a); mukerrer.Add(s.Hisse.Metin("hisse_no") + " " + a); }
+                    if (mevcut.Contains(s.Hisse.Id.ToString(Inv) + "|" + a)) { s.Mukerrer.Add(a); mukerrer.Add(s.Hisse.Metin("hisse_no") + " " + a); }
         }
 
         return new PartiPlani(aylar, n, satirlar, mukerrer, Yuvarla(satirlar.Sum(s => s.Toplam)),

@@ -248,7 +248,7 @@ namespace SeffafKoop
                     app.Dogrula(Sfk.HisseOzet(app, u.Id).VadesiGecmis <= k2k.Ondalik("borc_toleransi") + 0.0001m,
                         u.Metin("hisse_no") + " borçlu olduğu hâlde kuraya alınmış.");
                 }
-                app.Dogrula(uy.Disarida.Any(x => x.Item2.StartsWith("Vadesi geçmiş", StringComparison.Ordinal)), "Borçlu hisseler \"kuraya alınmayanlar\" listesinde görünmeli.");
+                app.Dogrula(uy.Disarida.Any(x => x.Neden.StartsWith("Vadesi geçmiş", StringComparison.Ordinal)), "Borçlu hisseler \"kuraya alınmayanlar\" listesinde görünmeli.");
 
                 bool degisti;
                 // The assertion passes if saving the seed throws a Hata or if the seed is stored
