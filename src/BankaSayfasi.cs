@@ -35,10 +35,10 @@ namespace SeffafKoop
 
             // Clearing the parameters drops the sample flag, so an empty box stays empty instead
             // of refilling with the sample.
-            var eslesdir = Ui.Buton("Eşleştir", "ana", "ara", () => { b.Parametreler.Clear(); b.Parametreler["ekstre"] = kutu.Deger; b.Yenile(); });
+            var eslestir = Ui.Buton("Eşleştir", "ana", "ara", () => { b.Parametreler.Clear(); b.Parametreler["ekstre"] = kutu.Deger; b.Yenile(); });
             var ornek = Ui.Buton("Örnek ekstre doldur", "hayalet", "belge", () => { b.Parametreler.Clear(); b.Parametreler["ornek"] = "1"; b.Yenile(); });
 
-            var govde = Ui.Dikey(16, Ui.Kart(Ui.Dikey(10, kutu, Ui.Yatay(8, eslesdir, ornek)), "Ekstre"));
+            var govde = Ui.Dikey(16, Ui.Kart(Ui.Dikey(10, kutu, Ui.Yatay(8, eslestir, ornek)), "Ekstre"));
 
             // Parsing runs only on non-blank text; blank text means an empty list and just the
             // input card is returned.
@@ -51,9 +51,9 @@ namespace SeffafKoop
             }
 
             var ogeler = adaylar.Select(a => new SecimOgesi(a.Id.ToString(Inv), a.HisseNo + " · " + a.Ad)).ToList();
-            var tekil = new List<object[]>();
+            var tabloSatirlari = new List<object[]>();
             var secimler = new List<(Sfk.BankaSatiri S, CheckBox Sec, SecimAlani Hisse)>();
-            decimal giris = 0, yüksek = 0, kontrol = 0, eksik = 0, mukerrer = 0;
+            decimal giris = 0, yuksek = 0, kontrol = 0, eksik = 0, mukerrer = 0;
 
             foreach (var s in satirlar)
             {
@@ -72,7 +72,7 @@ namespace SeffafKoop
                     // Score bands: 80 and above counts as ready for bulk approval, 50 to 79 as
                     // to-check, below 50 as unmatched. The same thresholds drive the badge colour,
                     // the default tick and the preselected share, so change them together.
-                    if (so.Puan >= 80) yüksek += s.Tutar; else if (so.Puan >= 50) kontrol += s.Tutar; else eksik += s.Tutar;
+                    if (so.Puan >= 80) yuksek += s.Tutar; else if (so.Puan >= 50) kontrol += s.Tutar; else eksik += s.Tutar;
                     var rozet = Ui.Rozet(so.Puan + " puan", so.Puan >= 80 ? "yesil" : so.Puan >= 50 ? "sari" : "kirmizi", true);
                     rozet.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
                     puanR = so.Neden.Count > 0 ? (UIElement)Ui.Dikey(3, rozet, Ui.Ipucu(string.Join(", ", so.Neden))) : rozet;
@@ -89,7 +89,7 @@ namespace SeffafKoop
                     puanR = Ui.Rozet("Daha önce aktarıldı", "gri", true);
                 }
 
-                tekil.Add(new object[]
+                tabloSatirlari.Add(new object[]
                 {
                     sec,
                     s.Sira.ToString(Inv),
@@ -107,7 +107,7 @@ namespace SeffafKoop
             govde.Children.Add(Ui.DengeliIzgara(new UIElement[]
             {
                 Ui.Istatistik("Ekstre girişleri", Tr.ParaBicim(giris), "gelen", "mavi", satirlar.Count + " satır"),
-                Ui.Istatistik("Toplu onaya hazır (≥ 80)", Tr.ParaBicim(yüksek), "onay", "yesil"),
+                Ui.Istatistik("Toplu onaya hazır (≥ 80)", Tr.ParaBicim(yuksek), "onay", "yesil"),
                 Ui.Istatistik("Kontrol edilecek (50-79)", Tr.ParaBicim(kontrol), "goz", "sari"),
                 Ui.Istatistik("Eşleşmeyen / mükerrer", Tr.ParaBicim(eksik + mukerrer), "uyari", "kirmizi",
                     "Mükerrer: " + Tr.ParaBicim(mukerrer))
@@ -130,7 +130,7 @@ namespace SeffafKoop
                 new TabloSutunu("Açıklama", false, "*", 160, true),
                 new TabloSutunu("Hisse"),
                 new TabloSutunu("Eşleşme")
-            }, tekil);
+            }, tabloSatirlari);
             govde.Children.Add(Ui.Kart(Ui.GenisTablo(tablo), "Eşleştirme önerileri", kaydet));
             govde.Children.Add(Ui.Ipucu("Mutabakat: ekstre giriş toplamı = aktarılan + kontrol edilecek + eşleşmeyen + mükerrer. Eşleşmeyen satırlar için gönderenle iletişime geçin ya da iade edin; tahsilat yalnızca doğru hisseye kaydedilmelidir."));
             return govde;
@@ -220,9 +220,9 @@ namespace SeffafKoop
                 // The reference mixes the date code with Id times 7 plus the row index; for Id 12
                 // in row 2 it gives 000086 after the date code.
                 var belgeNo = "EFT" + kod + (h.Id * 7 + i).ToString(Inv).PadLeft(6, '0');
-                if (i == 1) s.Add(bugun + ";" + Bicim(h.Acik[0]) + ";" + h.Ad + ";;" + h.OdemeKodu + " " + Tr.TrBuyuk(Sfk.AyMetni(Saat.Bugun.ToString("yyyy-MM", CultureInfo.InvariantCulture))) + " TAKSIT;" + belgeNo);
+                if (i == 1) s.Add(bugun + ";" + Bicim(h.Acik[0]) + ";" + h.Ad + ";;" + h.OdemeKodu + " " + Tr.TrBuyuk(Sfk.AyMetni(Saat.Bugun.ToString("yyyy-MM", Inv))) + " TAKSIT;" + belgeNo);
                 else if (i == 2) s.Add(bugun + ";" + Bicim(h.Acik[0]) + ";" + Tr.TrBuyuk(h.Ad) + ";" + h.Ibanlar.FirstOrDefault() + ";HAVALE;" + belgeNo);
-                else if (i == 3) s.Add(bugun + ";" + Bicim(Sfk.Yuvarla(h.Acik.Take(2).Sum(), 2)) + ";" + Tr.TrBuyuk(h.Ad.Length > 0 ? h.Ad.Substring(0, h.Ad.Length - 1) : h.Ad) + ";;HISSE NO " + int.Parse(Sfk.HisseSayi(h.HisseNo), CultureInfo.InvariantCulture) + " ODEME;" + belgeNo);
+                else if (i == 3) s.Add(bugun + ";" + Bicim(Sfk.Yuvarla(h.Acik.Take(2).Sum(), 2)) + ";" + Tr.TrBuyuk(h.Ad.Length > 0 ? h.Ad.Substring(0, h.Ad.Length - 1) : h.Ad) + ";;HISSE NO " + int.Parse(Sfk.HisseSayi(h.HisseNo), Inv) + " ODEME;" + belgeNo);
                 else s.Add(bugun + ";" + Bicim(Sfk.Yuvarla(h.Acik[0] / 2, 2)) + ";" + Tr.TrBuyuk(h.Ad) + ";;AIDAT;" + belgeNo);
                 if (i >= 4) break;
             }

@@ -139,15 +139,15 @@ public static class BorclandirmaSayfasi
         var veri = new List<object[]>();
         foreach (var s in satirlar)
         {
-            var b0 = s.Borc;
-            long hid = b0.Tam("hisse_id");
+            var borc = s.Borc;
+            long hid = borc.Tam("hisse_id");
             toplam += s.Faiz;
             veri.Add(new object[]
             {
-                Ui.Baglanti(b0.Metin("hisse_no"), () => Gezgin.Ac("hisse", hid)),
+                Ui.Baglanti(borc.Metin("hisse_no"), () => Gezgin.Ac("hisse", hid)),
                 Sfk.OrtakAdi(app, app.Db.Deger("SELECT `ortak_id` FROM `hisse` WHERE `id` = ?", hid)),
-                (b0.Metin("donem") + " " + Sfk.Etiket(Sfk.BorcTurleri, b0["tur"], "")).Trim(),
-                Tr.TarihBicim(b0["vade_tarihi"]), Tr.TarihBicim(s.Bas), s.Gun.ToString(Inv),
+                (borc.Metin("donem") + " " + Sfk.Etiket(Sfk.BorcTurleri, borc["tur"], "")).Trim(),
+                Tr.TarihBicim(borc["vade_tarihi"]), Tr.TarihBicim(s.Bas), s.Gun.ToString(Inv),
                 Tr.ParaBicim(s.Kalan), Ui.Kalin(Tr.ParaBicim(s.Faiz))
             });
         }
@@ -210,7 +210,7 @@ public static class BorclandirmaSayfasi
             ($"− Beklenen tahsilat (vadesi gelmemiş {Tr.ParaBicim(f.VadesiGelmemis)} × %{Tr.SayiKisa(f.OranGelmemis * 100, 0)} + vadesi geçmiş {Tr.ParaBicim(f.VadesiGecmis)} × %{Tr.SayiKisa(f.OranGecmis * 100, 0)})", -f.Beklenen)
         };
 
-        var t2Baslik = $"Aylık ({taksit} taksit)";
+        var aylikBaslik = $"Aylık ({taksit} taksit)";
         var dagitimNotu = $"Dağıtım: pay = T × hisse katsayısı / Σ katsayı ({Tr.SayiKisa(e.KatsayiToplami, 3)}). " +
             $"Aktif hisselere düşen {Tr.ParaBicim(e.TAktif)} {Sfk.AyMetni(bas)} – {Sfk.AyMetni(son)} arasında borçlandırılır; " +
             $"boş hisselerin payı ({Tr.ParaBicim(e.TBos)}) yeni ortak kabulünde giriş farkına eklenir.";
@@ -237,7 +237,7 @@ public static class BorclandirmaSayfasi
             new TabloSutunu[]
             {
                 "Konut tipi", new TabloSutunu("Katsayı", true), new TabloSutunu("Aktif hisse", true),
-                new TabloSutunu("Boş hisse", true), new TabloSutunu("Hisse başı ek taksit", true), new TabloSutunu(t2Baslik, true)
+                new TabloSutunu("Boş hisse", true), new TabloSutunu("Hisse başı ek taksit", true), new TabloSutunu(aylikBaslik, true)
             },
             TipSatirlari().Select(r => r.Select(x => x.StartsWith("**", StringComparison.Ordinal) ? Ui.Kalin(x.Trim('*')) : (object)x).ToArray()).ToList(), null);
 
@@ -276,7 +276,7 @@ public static class BorclandirmaSayfasi
             {
                 k.Tablo(new[] { "Kalem", "Tutar" }, KalemSatirlari(), new[] { 1 });
                 k.Bosluk(8);
-                k.Tablo(new[] { "Konut tipi", "Katsayı", "Aktif hisse", "Boş hisse", "Hisse başı ek taksit", t2Baslik },
+                k.Tablo(new[] { "Konut tipi", "Katsayı", "Aktif hisse", "Boş hisse", "Hisse başı ek taksit", aylikBaslik },
                     TipSatirlari(), new[] { 1, 2, 3, 4, 5 });
                 k.Paragraf(dagitimNotu);
             });
@@ -470,15 +470,15 @@ public static class BorclandirmaSayfasi
         foreach (var s in plan.Satirlar)
         {
             var h = s.Hisse;
-            var tutarl = s.Tutarlar.Select(x => x.Tutar).ToList();
+            var tutarlar = s.Tutarlar.Select(x => x.Tutar).ToList();
             // tabloSatir.Count is read before Add, so it equals the index the row about to be
             // added will get.
             if (s.Mukerrer.Count > 0) mukerrerSatirlar.Add(tabloSatir.Count);
             // The first month's amount is shown; a second line appears only when the months
-            // differ, e.g. 333.33 for two months and 333.34 in the last, and tutarl[^1] is then
+            // differ, e.g. 333.33 for two months and 333.34 in the last, and tutarlar[^1] is then
             // the last month.
-            var tutarHucre = SfkArayuz.IkiSatir(Tr.ParaBicim(tutarl.FirstOrDefault()),
-                tutarl.Distinct().Count() > 1 ? $"son ay {Tr.ParaBicim(tutarl[^1])}" : null);
+            var tutarHucre = SfkArayuz.IkiSatir(Tr.ParaBicim(tutarlar.FirstOrDefault()),
+                tutarlar.Distinct().Count() > 1 ? $"son ay {Tr.ParaBicim(tutarlar[^1])}" : null);
             tutarHucre.HorizontalAlignment = HorizontalAlignment.Right;
             tabloSatir.Add(new object[]
             {
@@ -492,7 +492,7 @@ public static class BorclandirmaSayfasi
             });
         }
 
-        UIElement? aciklamaAlt = null;
+        UIElement? aksiyon = null;
         // Any duplicate share-period in the plan withholds the create button entirely, so a batch
         // is never saved while a red row exists.
         if (plan.Mukerrer.Count > 0)
@@ -501,7 +501,7 @@ public static class BorclandirmaSayfasi
         else
         {
             if (app.Kimlik.Izin("tahakkuk", "yaz"))
-                aciklamaAlt = Ui.Buton("Borçları oluştur", "ana", "onay", () =>
+                aksiyon = Ui.Buton("Borçları oluştur", "ana", "onay", () =>
                 {
                     long id = 0;
                     // Works on a copy so the decision, description and status added for saving do
@@ -547,7 +547,7 @@ public static class BorclandirmaSayfasi
             null, "Kayıt bulunamadı.", true,
             i => mukerrerSatirlar.Contains(i) ? "kirmizi" : null);
 
-        v.Children.Add(Ui.Kart(Ui.GenisTablo(tablo, 760), $"Önizleme: {Sfk.Etiket(Sfk.BorcTurleri, tur, "")}", aciklamaAlt));
+        v.Children.Add(Ui.Kart(Ui.GenisTablo(tablo, 760), $"Önizleme: {Sfk.Etiket(Sfk.BorcTurleri, tur, "")}", aksiyon));
 
         v.Children.Add(Ui.Ipucu($"Vade: her ayın {vadeGunu}. günü. Katsayı yönteminde tutar = baz × katsayı (2 hane yuvarlanır); " +
             "toplam tutar yönteminde pay = T × katsayı / Σ katsayı, aylık = pay / ay sayısı, yuvarlama farkı son aya ve en büyük paylı hisseye eklenir."));

@@ -24,8 +24,8 @@ public static class KuraCekimiSayfasi
     {
         // A missing or non-numeric id gives 0, and k stays null, which shows the list view instead
         // of a single draw.
-        var raw = b.Al("id") ?? "";
-        long id = Cevir.SayisalMi(raw) ? Cevir.Tam(raw) : 0;
+        var idMetni = b.Al("id") ?? "";
+        long id = Cevir.SayisalMi(idMetni) ? Cevir.Tam(idMetni) : 0;
         var k = id > 0 ? app.Db.Satir("SELECT * FROM `kura` WHERE `id` = ?", id) : null;
         bool yaz = app.Kimlik.Izin("kura", "yaz");
         // Clears every parameter before navigating, so only id survives; kid 0 or below returns to
@@ -107,12 +107,12 @@ public static class KuraCekimiSayfasi
                     ? "Bölüm sayısı (" + bolSay + ") uygun hisseden (" + uygunSay + ") fazla: " + (bolSay - uygunSay) + " bölüm boş kalır."
                     : "Uygun hisse (" + uygunSay + ") bölüm sayısından (" + bolSay + ") fazla: fazla " + (uygunSay - bolSay) + " hisse sıra kurasıyla yedek sıraya alınır.", "uyari"));
             }
-            var su = d.Uygun.Select((r, i) => new object[]
+            var uygunSatirlar = d.Uygun.Select((r, i) => new object[]
             {
                 (i + 1).ToString(Inv), r.Metin("hisse_no"), Sfk.OrtakAdi(app, r["ortak_id"]),
                 r.Metin("kura_onceligi") == "engelli" ? Ui.Rozet("Engelli önceliği", "mor", true) : null
             }).ToList();
-            var sb = d.Bolumler.Select((bo, i) => new object[]
+            var bolumSatirlari = d.Bolumler.Select((bo, i) => new object[]
             {
                 (i + 1).ToString(Inv), bo.Metin("bolum_kodu"), bo.Metin("blok") + " / " + bo.Metin("kat") + ". kat / " + bo.Metin("daire_no"),
                 Tr.SayiKisa(bo["brut_m2"]) + " m²", bo.Tam("engelli_uygun") == 1 ? Ui.Rozet("Engelliye uygun", "mor", true) : null
@@ -120,20 +120,20 @@ public static class KuraCekimiSayfasi
             kol.Children.Add(Ui.Izgara(new UIElement[]
             {
                 Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("#"), new TabloSutunu("Hisse"), new TabloSutunu("Ortak"), new TabloSutunu("") },
-                    su, bos: "Uygun hisse yok."), "Uygun hisseler (" + uygunSay + ")"),
+                    uygunSatirlar, bos: "Uygun hisse yok."), "Uygun hisseler (" + uygunSay + ")"),
                 Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("#"), new TabloSutunu("Bölüm"), new TabloSutunu("Blok / kat / daire"), new TabloSutunu("Brüt", true), new TabloSutunu("") },
-                    sb, bos: "Kuraya hazır bölüm yok (bölüm durumunu \"Kuraya hazır\" yapın)."), "Kuraya hazır bölümler (" + bolSay + ")")
+                    bolumSatirlari, bos: "Kuraya hazır bölüm yok (bölüm durumunu \"Kuraya hazır\" yapın)."), "Kuraya hazır bölümler (" + bolSay + ")")
             }, 2, 16d, 420d));
             if (d.Disarida.Count > 0)
             {
-                var de = d.Disarida.Select(x =>
+                var disaridaSatirlar = d.Disarida.Select(x =>
                 {
                     string ortak = Sfk.OrtakAdi(app, x.Hisse["ortak_id"]);
                     // An empty owner name is shown as a placeholder so the row still reads
                     // clearly.
                     return new object[] { x.Hisse.Metin("hisse_no"), ortak.Length > 0 ? ortak : "— boş —", x.Neden };
                 }).ToList();
-                kol.Children.Add(Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Hisse"), new TabloSutunu("Ortak"), new TabloSutunu("Kuraya alınmama nedeni", false, "*", 0d, true) }, de), "Kuraya alınmayan hisseler"));
+                kol.Children.Add(Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Hisse"), new TabloSutunu("Ortak"), new TabloSutunu("Kuraya alınmama nedeni", false, "*", 0d, true) }, disaridaSatirlar), "Kuraya alınmayan hisseler"));
             }
             // The draw is offered only when both lists are non-empty; a count mismatch is allowed
             // and only warned about above.

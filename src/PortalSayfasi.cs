@@ -19,7 +19,7 @@ public static class PortalSayfasi
         // Section gate. Outside portal mode every section is shown, so management previews all of
         // them even if they are unpublished. Inside the portal a section renders only when its key
         // is in the published set.
-        bool yc(string bolum) => !portal || yayin.Contains(bolum);
+        bool Yayinda(string bolum) => !portal || yayin.Contains(bolum);
         var yigin = Ui.Dikey(16);
         long ortakId;
         if (portal)
@@ -41,8 +41,8 @@ public static class PortalSayfasi
             // All parameters are cleared before the page reloads, so only the newly chosen member
             // carries over. An empty choice reloads with no member.
             secim.Degisti += (_, _) => { b.Parametreler.Clear(); if (!string.IsNullOrEmpty(secim.SeciliDeger)) b.Parametreler["ortak"] = secim.SeciliDeger; b.Yenile(); };
-            var iplik = Ui.Ipucu("Yönetim önizlemesi: ortak bu sayfayı yalnızca kendi bilgileriyle görür. Yayımlanan bölümler: " + string.Join(", ", yayin.Select(x => Sfk.Etiket(Sfk.PortalBolumleri, x))) + ".");
-            var satir = new System.Windows.Controls.DockPanel(); System.Windows.Controls.DockPanel.SetDock(secim, System.Windows.Controls.Dock.Left); iplik.VerticalAlignment = System.Windows.VerticalAlignment.Center; satir.Children.Add(secim); satir.Children.Add(iplik);
+            var ipucu = Ui.Ipucu("Yönetim önizlemesi: ortak bu sayfayı yalnızca kendi bilgileriyle görür. Yayımlanan bölümler: " + string.Join(", ", yayin.Select(x => Sfk.Etiket(Sfk.PortalBolumleri, x))) + ".");
+            var satir = new System.Windows.Controls.DockPanel(); System.Windows.Controls.DockPanel.SetDock(secim, System.Windows.Controls.Dock.Left); ipucu.VerticalAlignment = System.Windows.VerticalAlignment.Center; satir.Children.Add(secim); satir.Children.Add(ipucu);
             yigin.Children.Add(Ui.Kart(satir));
             if (ortakId == 0) { yigin.Children.Add(Ui.Kart(Ui.Bos("Önizleme için bir ortak seçin.", "kullanici"))); return yigin; }
         }
@@ -53,7 +53,7 @@ public static class PortalSayfasi
         var hisseler = app.Db.Satirlar("SELECT * FROM `hisse` WHERE `ortak_id` = ? ORDER BY `hisse_no` ASC", ortakId);
         // The national ID is shown masked, never in full.
         yigin.Children.Add(Ui.Kart(Ui.Dikey(6, Ui.ZenginYazi((o.Metin("ad_soyad"), true), " · TCKN " + Sfk.Maske(o.Metin("tckn")) + " · " + hisseler.Count + " hisse"), Ui.Ipucu("İletişim bilginiz değiştiyse kooperatif yönetimine bildirin. Kişisel verileriniz KVKK kapsamında yalnızca ortaklık ilişkisi için işlenir.")), "Hoş geldiniz"));
-        if (yc("ekstre"))
+        if (Yayinda("ekstre"))
             foreach (var h in hisseler)
             {
                 long hid = h.Id;
@@ -73,18 +73,18 @@ public static class PortalSayfasi
                     // The id is copied into a local so the receipt link's lambda captures this
                     // row's value and not the loop variable.
                     bool odeme = r.Metin("k") == "tahsilat"; long tid = r.Tam("id");
-                    object fn = odeme ? Ui.Yatay(8, Ui.Yazi(r.Metin("aciklama")), Ui.Baglanti("makbuz", () => Gezgin.Yazdir("tahsilat", tid, "makbuz"))) : r.Metin("aciklama");
+                    object aciklamaHucresi = odeme ? Ui.Yatay(8, Ui.Yazi(r.Metin("aciklama")), Ui.Baglanti("makbuz", () => Gezgin.Yazdir("tahsilat", tid, "makbuz"))) : r.Metin("aciklama");
                     // Charges fill the debit column and payments the credit column. The other
                     // column stays an empty string so the five columns stay aligned.
-                    hareketler.Add(new object[] { Tr.TarihBicim(r["t"]), fn, odeme ? "" : Tr.ParaBicim(r["tutar"]), odeme ? Ui.Kalin(Tr.ParaBicim(r["tutar"])) : "", odeme ? Ui.Rozet("Ödeme", "yesil", true) : Ui.SecimRozeti(app, "borc", "durum", r["durum"]) });
+                    hareketler.Add(new object[] { Tr.TarihBicim(r["t"]), aciklamaHucresi, odeme ? "" : Tr.ParaBicim(r["tutar"]), odeme ? Ui.Kalin(Tr.ParaBicim(r["tutar"])) : "", odeme ? Ui.Rozet("Ödeme", "yesil", true) : Ui.SecimRozeti(app, "borc", "durum", r["durum"]) });
                 }
                 var ic = Ui.Dikey(12);
                 // The allotted flat is shown only when the lottery section is published, because
                 // it reveals lottery results.
-                if (!h.Bos("tahsisli_bolum_id") && yc("kura"))
+                if (!h.Bos("tahsisli_bolum_id") && Yayinda("kura"))
                 {
-                    var b2 = app.Db.Satir("SELECT * FROM `bagimsiz_bolum` WHERE `id` = ?", h.Tam("tahsisli_bolum_id"));
-                    if (b2 != null) ic.Children.Add(Ui.Uyari("Kura ile tahsis edilen bölümünüz: " + b2.Metin("bolum_kodu") + " (" + b2.Metin("blok") + " Blok, " + b2.Metin("kat") + ". kat, daire " + b2.Metin("daire_no") + ", brüt " + Tr.SayiKisa(b2["brut_m2"], 1) + " m²) · tahsis " + Tr.TarihBicim(b2["tahsis_tarihi"]), "basari"));
+                    var tahsisliBolum = app.Db.Satir("SELECT * FROM `bagimsiz_bolum` WHERE `id` = ?", h.Tam("tahsisli_bolum_id"));
+                    if (tahsisliBolum != null) ic.Children.Add(Ui.Uyari("Kura ile tahsis edilen bölümünüz: " + tahsisliBolum.Metin("bolum_kodu") + " (" + tahsisliBolum.Metin("blok") + " Blok, " + tahsisliBolum.Metin("kat") + ". kat, daire " + tahsisliBolum.Metin("daire_no") + ", brüt " + Tr.SayiKisa(tahsisliBolum["brut_m2"], 1) + " m²) · tahsis " + Tr.TarihBicim(tahsisliBolum["tahsis_tarihi"]), "basari"));
                 }
                 ic.Children.Add(Ui.DengeliIzgara(SfkArayuz.HesapKutulari(app, hid, true), 4));
                 ic.Children.Add(SfkArayuz.OdemeBilgisi(app, h));
@@ -92,7 +92,7 @@ public static class PortalSayfasi
                 var pdf = Ui.Buton("Hesap ekstresi (yazdır / PDF)", "hayalet", "yazdir", () => Gezgin.Yazdir("hisse", hid, "hesap-ekstresi"));
                 yigin.Children.Add(Ui.Kart(ic, "Hisse " + h.Metin("hisse_no") + " · " + Sfk.Etiket(Sfk.KonutTipleri, h["konut_tipi"], ""), pdf));
             }
-        if (yc("ilerleme"))
+        if (Yayinda("ilerleme"))
         {
             // The portal shows only approved reports that are marked for publishing. The newest of
             // them drives the headline bars.
@@ -110,14 +110,14 @@ public static class PortalSayfasi
                 yigin.Children.Add(Ui.Kart(ic, "İnşaat ilerlemesi · " + Tr.TarihBicim(r["rapor_tarihi"])));
             }
         }
-        if (yc("gider_ozeti"))
+        if (Yayinda("gider_ozeti"))
         {
             // Totals are rounded to 2 decimals and converted to double for the chart. Only
             // approved or paid expenses are counted.
             var oz = app.Db.Satirlar("SELECT `gider_turu`, SUM(`toplam`) AS t FROM `gider` WHERE `durum` IN ('onaylandi','odendi') GROUP BY `gider_turu` ORDER BY SUM(`toplam`) DESC").Select(r => (Sfk.Etiket(Sfk.GiderTurleri, r["gider_turu"]), (double)Sfk.Yuvarla(r.Ondalik("t"), 2))).ToList();
             if (oz.Count > 0) yigin.Children.Add(Ui.Kart(Ui.Dikey(8, Ui.CubukGrafik(oz, "para", vurgu: "ana"), Ui.Ipucu("Onaylanmış ve ödenmiş giderlerin türe göre toplamı (KDV dahil). Tedarikçi bilgisi yönetimde tutulur.")), "Paranız nereye gitti"));
         }
-        if (yc("genel_kurul"))
+        if (Yayinda("genel_kurul"))
         {
             // Picks the nearest assembly from today onward. A meeting with a time earlier today
             // still counts if the comparison is against the date.
@@ -129,24 +129,24 @@ public static class PortalSayfasi
                 yigin.Children.Add(Ui.Kart(ic, "Genel kurul duyurusu"));
             }
         }
-        if (yc("kararlar"))
+        if (Yayinda("kararlar"))
         {
             // Only decisions from published meetings that have a non-empty portal summary are
             // listed, newest 12.
             var kararlar = app.Db.Satirlar("SELECT k.`portal_ozeti`, k.`sonuc`, t.`tarih_saat`, t.`tur` FROM `toplanti_karar` k JOIN `toplanti` t ON t.`id` = k.`toplanti_id` WHERE t.`portalda_yayinla` = 1 AND k.`portal_ozeti` IS NOT NULL AND k.`portal_ozeti` <> '' ORDER BY t.`tarih_saat` DESC LIMIT 12").Select(k => (object[])new object[] { Tr.TarihBicim(Sfk.Gun(k.Metin("tarih_saat"))), Ui.SecimRozeti(app, "toplanti", "tur", k["tur"]), k.Metin("portal_ozeti"), Ui.SecimRozeti(app, "toplanti_karar", "sonuc", k["sonuc"]) }).ToList();
             if (kararlar.Count > 0) yigin.Children.Add(Ui.Kart(Ui.Tablo(new[] { (TabloSutunu)"Tarih", (TabloSutunu)"Kurul", (TabloSutunu)"Karar özeti:dolgu", (TabloSutunu)"Sonuç" }, kararlar, bos: "Kayıt bulunamadı."), "Yayımlanan karar özetleri"));
         }
-        if (yc("kura"))
+        if (Yayinda("kura"))
         {
             // The result hash is cut to 24 characters for display. A shorter hash is shown in
             // full, still followed by an ellipsis.
-            var kurlar = app.Db.Satirlar("SELECT * FROM `kura` WHERE `durum` = 'onaylandi' ORDER BY `tarih_saat` DESC LIMIT 5").Select(k => (object[])new object[] { Tr.TarihBicim(Sfk.Gun(k.Metin("tarih_saat"))), Sfk.Etiket(Sfk.KonutTipleri, k["konut_tipi"], ""), k.Metin("uygun_hisse_sayisi") + " hisse / " + k.Metin("bolum_sayisi") + " bölüm", k.Metin("sonuc_hash").Substring(0, Math.Min(24, k.Metin("sonuc_hash").Length)) + "…" }).ToList();
+            var kuralar = app.Db.Satirlar("SELECT * FROM `kura` WHERE `durum` = 'onaylandi' ORDER BY `tarih_saat` DESC LIMIT 5").Select(k => (object[])new object[] { Tr.TarihBicim(Sfk.Gun(k.Metin("tarih_saat"))), Sfk.Etiket(Sfk.KonutTipleri, k["konut_tipi"], ""), k.Metin("uygun_hisse_sayisi") + " hisse / " + k.Metin("bolum_sayisi") + " bölüm", k.Metin("sonuc_hash").Substring(0, Math.Min(24, k.Metin("sonuc_hash").Length)) + "…" }).ToList();
             var plan = Ui.Dikey(10);
             foreach (var p in app.Db.Satirlar("SELECT * FROM `kura` WHERE `durum` = 'hazirlik' AND `tarih_saat` >= ? ORDER BY `tarih_saat` ASC LIMIT 3", Tr.Bugun()))
                 plan.Children.Add(Ui.Uyari("Planlanan kura: " + Sfk.Etiket(Sfk.KonutTipleri, p["konut_tipi"], "") + " grubu · " + Tr.TarihSaatBicim(p["tarih_saat"]) + (p.Bos("yer") ? "" : " · " + p.Metin("yer")) + ". Kuraya katılım için vadesi geçmiş borcun " + Tr.ParaBicim(p["borc_toleransi"]) + " tutarını aşmaması gerekir.", "bilgi"));
-            if (kurlar.Count > 0)
+            if (kuralar.Count > 0)
             {
-                plan.Children.Add(Ui.Tablo(new[] { (TabloSutunu)"Tarih", (TabloSutunu)"Grup", (TabloSutunu)"Kapsam", (TabloSutunu)"Sonuç özet değeri" }, kurlar, bos: "Kayıt bulunamadı."));
+                plan.Children.Add(Ui.Tablo(new[] { (TabloSutunu)"Tarih", (TabloSutunu)"Grup", (TabloSutunu)"Kapsam", (TabloSutunu)"Sonuç özet değeri" }, kuralar, bos: "Kayıt bulunamadı."));
                 plan.Children.Add(Ui.Ipucu("Kura sonuçları aynı girdiler ve tohumla herkes tarafından yeniden üretilebilir; tutanak yönetimden istenebilir."));
             }
             // The card is added only when there is at least one planned draw or one approved

@@ -226,7 +226,7 @@ public sealed class SeffafKoopSektoru : ArayuzSektoru
         if (hazirlik != null) yield return new EkranSenaryosu("sayfa-kura-cekimi-hazirlik", "s:kura-cekimi", new { id = hazirlik.Id });
 
         // Portal: ilk erişimli ortak bakış açısıyla.
-        long asan = app.Db.DegerTam("SELECT `id` FROM `ortak` WHERE `kullanici_id` IS NOT NULL ORDER BY `id` ASC LIMIT 1");
-        if (asan != 0) yield return new EkranSenaryosu("sayfa-portal-ortak", "s:portal", new { ortak = asan });
+        long portalOrtak = app.Db.DegerTam("SELECT `id` FROM `ortak` WHERE `kullanici_id` IS NOT NULL ORDER BY `id` ASC LIMIT 1");
+        if (portalOrtak != 0) yield return new EkranSenaryosu("sayfa-portal-ortak", "s:portal", new { ortak = portalOrtak });
     }
 }

@@ -71,7 +71,7 @@ public static class SfkArayuz
         // In the portal, partners not in the user's own list are shown anonymously. The empty list
         // outside the portal is never consulted because portal is false there.
         var benim = portal ? Sfk.PortalOrtaklar(app) : new List<long>();
-        var zinci = new List<object[]>();
+        var zincir = new List<object[]>();
         // The transfer chain is ordered by date, with id deciding between transfers on the same
         // day so the chain keeps its recorded order.
         foreach (var hr in app.Db.Satirlar("SELECT * FROM `ortaklik_hareketi` WHERE `hisse_id` = ? ORDER BY `tarih` ASC, `id` ASC", id))
@@ -82,7 +82,7 @@ public static class SfkArayuz
             // The notary part is shown only when a journal number exists; the rest may be blank.
             var noter = hr.Bos("noter_yevmiye_no") ? "—"
                 : (hr.Metin("noter_adi") + " · yevmiye " + hr.Metin("noter_yevmiye_no") + " · " + Tr.TarihBicim(hr["noter_tarihi"])).Trim();
-            zinci.Add(new object[]
+            zincir.Add(new object[]
             {
                 Ui.IkiSatir(Tr.TarihBicim(hr["tarih"]), app.Goster("ortaklik_hareketi", "tur", hr["tur"])),
                 Ui.IkiSatir(OrtakAdi(hr["devreden_id"]) + " → " + OrtakAdi(hr["devralan_id"]),
@@ -92,7 +92,7 @@ public static class SfkArayuz
             });
         }
         var t = Ui.Tablo(new[] { new TabloSutunu("Tarih / hareket", false, "Auto", 0, false), new TabloSutunu("Devreden → devralan", false, "*", 0, true),
-            new TabloSutunu("O anda ödenen", true, "Auto", 0, false), new TabloSutunu("KOOPBİS", false, "Auto", 0, false) }, zinci, bos: "Bu hisse için ortaklık hareketi yok.", zebra: true);
+            new TabloSutunu("O anda ödenen", true, "Auto", 0, false), new TabloSutunu("KOOPBİS", false, "Auto", 0, false) }, zincir, bos: "Bu hisse için ortaklık hareketi yok.", zebra: true);
         ozet.Children.Add(Ui.Bolum("Devir zinciri", Ui.Dikey(8,
             Ui.Ipucu("Borç ve ödemeler hisseye bağlıdır; devirde yalnızca sahip değişir."),
             Ui.GenisTablo(t, 520))));
@@ -132,8 +132,8 @@ public static class SfkArayuz
         if (kurul)
         {
             var oturan = t.Tam("hazir_asaleten") + t.Tam("hazir_vekaleten");
-            ozet.Add(("Çağrı son günü", IvTarih(bugun, t.MetinVeyaNull("cagri_son_gun"), t.MetinVeyaNull("cagri_tarihi"), "Çağrı")));
-            ozet.Add(("Bakanlık temsilcisi başvuru son günü", IvTarih(bugun, t.MetinVeyaNull("bakanlik_son_gun"), t.MetinVeyaNull("bakanlik_basvuru_tarihi"), "Başvuru")));
+            ozet.Add(("Çağrı son günü", SonGunDurumu(bugun, t.MetinVeyaNull("cagri_son_gun"), t.MetinVeyaNull("cagri_tarihi"), "Çağrı")));
+            ozet.Add(("Bakanlık temsilcisi başvuru son günü", SonGunDurumu(bugun, t.MetinVeyaNull("bakanlik_son_gun"), t.MetinVeyaNull("bakanlik_basvuru_tarihi"), "Başvuru")));
             ozet.Add(("Oy hakkı olan ortak", Ui.IkiSatir(t.Tam("oy_hakli_ortak").ToString(Sfk.Inv), "her ortağın hisse sayısından bağımsız tek oyu vardır")));
             ozet.Add(("Toplantı nisabı", Ui.IkiSatir(t.Tam("nisap_gerekli").ToString(Sfk.Inv),
                 (t.MetinVeyaNull("oturum") ?? "birinci") == "ikinci"
@@ -142,11 +142,11 @@ public static class SfkArayuz
             var yz = Ui.Yazi(oturan + " (asaleten " + t.Tam("hazir_asaleten") + ", vekaleten " + t.Tam("hazir_vekaleten") + ")", yazi: 13);
             // The quorum rozet is shown only when someone attended; with zero present there is
             // nothing to judge.
-            ozet.Add(("Hazır bulunan", oturan <= 0 ? yz : Ui.Dikey(4, yz, IvNisapRozeti(t))));
+            ozet.Add(("Hazır bulunan", oturan <= 0 ? yz : Ui.Dikey(4, yz, NisapRozeti(t))));
         }
         else
         {
-            ozet.Add(("Kurul nisabı", Ui.Dikey(4, Ui.Yazi(t.Tam("nisap_gerekli") + " üye · katılan " + t.Tam("katilan_uye"), yazi: 13), IvNisapRozeti(t))));
+            ozet.Add(("Kurul nisabı", Ui.Dikey(4, Ui.Yazi(t.Tam("nisap_gerekli") + " üye · katılan " + t.Tam("katilan_uye"), yazi: 13), NisapRozeti(t))));
         }
         var kutu = Ui.Dikey(10);
         if (!t.Bos("usul_uyarisi")) kutu.Children.Add(Ui.Uyari("Usul uyarısı: " + t.Metin("usul_uyarisi"), "uyari"));
@@ -181,9 +181,8 @@ public static class SfkArayuz
             kart.Children.Add(Cubuk(r.Ondalik("gerceklesen_ilerleme")));
             kart.Children.Add(Ui.ZenginYazi(("Planlanan ", true), "%" + Tr.SayiKisa(r["planlanan_ilerleme"]), plan == null ? "" : "  · bugün için %" + Tr.SayiKisa(plan.Value)));
             kart.Children.Add(Cubuk(r.Ondalik("planlanan_ilerleme"), plan: true));
-            // Sapma is actual minus planned in percentage points. Below -10 it is red, from -10
-            // down to just above... more precisely -10..-5 exclusive is yellow, and -5 or better
-            // is green.
+            // Sapma is actual minus planned in percentage points. Below -10 it is red, from -10 up
+            // to but not including -5 it is yellow, and -5 or better is green.
             var rozet = Ui.Rozet("Sapma " + (sapma >= 0 ? "+" : "") + Tr.SayiKisa(sapma) + " puan", sapma < -10 ? "kirmizi" : sapma < -5 ? "sari" : "yesil", true);
             rozet.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             kart.Children.Add(rozet);
@@ -269,8 +268,8 @@ public static class SfkArayuz
         foreach (var o in app.Db.Satirlar("SELECT `ad_soyad`, `gorev`, `gorev_bitis` FROM `ortak` WHERE `gorev_bitis` IS NOT NULL AND `gorev` <> 'yok' AND `gorev_bitis` >= ? ORDER BY `gorev_bitis` ASC LIMIT 2", bugun))
             Ekle("Kurul görev süresi bitişi", o.Metin("gorev_bitis"), o.Metin("ad_soyad"));
         // Dates are yyyy-MM-dd strings, so ordinal string order is also chronological order.
-        var tablisu = satirlar.OrderBy(s => s.son, StringComparer.Ordinal).Select(s => s.satir).ToList();
-        return Ui.Tablo(new TabloSutunu[] { new TabloSutunu("Yasal süre", false, "*", 0, true), "Tarih", "Kalan" }, tablisu, bos: "Takip edilen süre yok (Ayarlar'da ruhsat ve inşaat tarihlerini girin).", zebra: true);
+        var siraliSatirlar = satirlar.OrderBy(s => s.son, StringComparer.Ordinal).Select(s => s.satir).ToList();
+        return Ui.Tablo(new TabloSutunu[] { new TabloSutunu("Yasal süre", false, "*", 0, true), "Tarih", "Kalan" }, siraliSatirlar, bos: "Takip edilen süre yok (Ayarlar'da ruhsat ve inşaat tarihlerini girin).", zebra: true);
     }
 
     /// <summary>Ortak rolü için ana pano: kendi hisseleri; diğer rollerde portal önizlemesi.</summary>
@@ -304,7 +303,7 @@ public static class SfkArayuz
 
     // ---- Toplantı yardımcıları -------------------------------------------
 
-    private static UIElement IvTarih(string bugun, string son, string yapildi, string ad)
+    private static UIElement SonGunDurumu(string bugun, string son, string yapildi, string ad)
     {
         // With no deadline computed there is nothing to compare, so only a dash is shown.
         if (string.IsNullOrEmpty(son)) return Ui.Yazi("—", yazi: 13);
@@ -319,6 +318,6 @@ public static class SfkArayuz
             Ui.Rozet(fark >= 0 ? fark + " gün kaldı" : Math.Abs(fark) + " gün geçti", fark > 7 ? "mavi" : fark >= 0 ? "sari" : "kirmizi", true));
     }
 
-    private static UIElement IvNisapRozeti(Kayit t) =>
+    private static UIElement NisapRozeti(Kayit t) =>
         Ui.Rozet(t.Bool("nisap_saglandi") ? "Nisap sağlandı" : "Nisap sağlanmadı", t.Bool("nisap_saglandi") ? "yesil" : "kirmizi", true);
 }

@@ -39,10 +39,10 @@ public static class SfkBelgeler
         foreach (var satir in app.Db.Satirlar("SELECT * FROM `tahsilat` WHERE `hisse_id` = ? AND COALESCE(`iptal`,0) = 0 ORDER BY `tarih` ASC, `id` ASC", hid))
             hareketler.Add(new EkstreSatiri(satir.Metin("tarih"), 1, "Ödeme " + satir.Metin("makbuz_no") + (satir.Metin("odeme_yolu") == "iade_mahsup" ? " (çıkış iadesinden mahsup)" : !satir.Bos("banka_referans") ? " · ref " + satir.Metin("banka_referans") : ""), 0m, satir.Ondalik("tutar"), 0m));
         // Entries are sorted by date string with ordinal comparison, so dates must be in a
-        // fixed-width, year-first form for this to be chronological. On the same date a debt (S =
-        // 0) comes before a payment (S = 1). OrderBy is stable, so within one date and kind the
+        // fixed-width, year-first form for this to be chronological. On the same date a debt (Tur =
+        // 0) comes before a payment (Tur = 1). OrderBy is stable, so within one date and kind the
         // query order by id is kept.
-        hareketler = hareketler.OrderBy(s => s.T, StringComparer.Ordinal).ThenBy(s => s.S).ToList();
+        hareketler = hareketler.OrderBy(s => s.Tarih, StringComparer.Ordinal).ThenBy(s => s.Tur).ToList();
         var onceki = new List<EkstreSatiri>();
         var mevcut = new List<EkstreSatiri>();
         var planli = new List<EkstreSatiri>();
@@ -51,7 +51,7 @@ public static class SfkBelgeler
         {
             // Only debts dated after today count as scheduled. They skip the running balance
             // entirely. A payment is never scheduled, even if its date is in the future.
-            if (s.S == 0 && string.CompareOrdinal(s.T, bugun) > 0) { planli.Add(s); continue; }
+            if (s.Tur == 0 && string.CompareOrdinal(s.Tarih, bugun) > 0) { planli.Add(s); continue; }
             // The running balance adds debt and subtracts payment, rounding at every step so
             // printed balances match the rounded total. For example, a debt of 1000 followed by a
             // payment of 400 leaves 600.
@@ -61,11 +61,11 @@ public static class SfkBelgeler
             // current. The balance runs across both lists, so the current period opens with the
             // carried-over balance.
             s.Bakiye = yuruyen;
-            (sinir.Length > 0 && string.CompareOrdinal(s.T, sinir) < 0 ? onceki : mevcut).Add(s);
+            (sinir.Length > 0 && string.CompareOrdinal(s.Tarih, sinir) < 0 ? onceki : mevcut).Add(s);
         }
-        static void iz(BelgeIcerigi k, List<EkstreSatiri> liste) => k.Tablo(
+        static void HareketTablosu(BelgeIcerigi k, List<EkstreSatiri> liste) => k.Tablo(
             ["Tarih / vade", "Açıklama", "Borç", "Ödeme", "Bakiye"],
-            liste.Select(s => (IReadOnlyList<string>)[Tr.TarihBicim(s.T), K(s.Aciklama),
+            liste.Select(s => (IReadOnlyList<string>)[Tr.TarihBicim(s.Tarih), K(s.Aciklama),
                 s.Borc != 0 ? Tr.ParaBicim(s.Borc) : "", s.Alacak != 0 ? Tr.ParaBicim(s.Alacak) : "", Tr.ParaBicim(s.Bakiye)]),
             new[] { 2, 3, 4 });
 
@@ -89,19 +89,19 @@ public static class SfkBelgeler
         if (onceki.Count > 0)
         {
             b.Bolum("Önceki sahip dönemi (" + Tr.TarihBicim(sinir) + " öncesi)");
-            iz(b, onceki);
+            HareketTablosu(b, onceki);
         }
         // The heading says "current owner period" only when a previous-owner section was printed
         // above it.
         b.Bolum(onceki.Count > 0 ? "Mevcut sahip dönemi" : "Hesap hareketleri");
-        if (mevcut.Count > 0) iz(b, mevcut);
+        if (mevcut.Count > 0) HareketTablosu(b, mevcut);
         else b.Paragraf("Hareket yok.");
 
         if (planli.Count > 0)
         {
             b.Bolum("Ödeme planı (vadesi gelmemiş)");
             b.Tablo(["Vade", "Açıklama", "Tutar", "Ödenmemiş"],
-                planli.Take(12).Select(s => (IReadOnlyList<string>)[Tr.TarihBicim(s.T), K(s.Aciklama), Tr.ParaBicim(s.Borc), Tr.ParaBicim(s.Kalan)]),
+                planli.Take(12).Select(s => (IReadOnlyList<string>)[Tr.TarihBicim(s.Tarih), K(s.Aciklama), Tr.ParaBicim(s.Borc), Tr.ParaBicim(s.Kalan)]),
                 right: [2, 3]);
             // Only the first 12 scheduled instalments are listed. With 20, the note reads "… ve 8
             // taksit daha".
@@ -117,14 +117,11 @@ public static class SfkBelgeler
         var devir = new List<string>();
         foreach (var h in app.Db.Satirlar("SELECT * FROM `ortaklik_hareketi` WHERE `hisse_id` = ? ORDER BY `tarih` ASC, `id` ASC", hid))
             devir.Add(Tr.TarihBicim(h["tarih"]) + " " + app.Goster("ortaklik_hareketi", "tur", h["tur"]) + ": "
-                + Oid(h["devreden_id"]) + " → " + Oid(h["devralan_id"]));
+                + OrtakAdi(h["devreden_id"]) + " → " + OrtakAdi(h["devralan_id"]));
         if (devir.Count > 0) b.Not("**Devir zinciri:** " + K(string.Join(" · ", devir)));
         b.Not("Borç ve ödemeler hisseye bağlıdır; devirde geçmiş hareketler hissede kalır. Ödemeler vade sırasıyla en eski borca mahsup edilir. Yapı kooperatiflerinde ortak ödemeleri banka aracılığıyla yapılır.");
 
-        // This return is needed so control does not fall into the local function that follows.
-        return;
-
-        string Oid(object oid)
+        string OrtakAdi(object oid)
         {
             if (Cevir.Bos(oid)) return "—";
             // Portal: önceki sahibin kimliği gizlenir (KVKK); yalnız mevcut sahibin adı görünür.
@@ -133,7 +130,7 @@ public static class SfkBelgeler
         }
     }
 
-    private sealed record EkstreSatiri(string T, int S, string Aciklama, decimal Borc, decimal Alacak, decimal Kalan)
+    private sealed record EkstreSatiri(string Tarih, int Tur, string Aciklama, decimal Borc, decimal Alacak, decimal Kalan)
     { public decimal Bakiye { get; set; } }
 
     // === Ödeme makbuzu ========================================================

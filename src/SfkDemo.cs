@@ -484,7 +484,7 @@ public static class SfkDemo
         }
 
         // ---------- 13. Diğer giderler ----------
-        var giderGunler = new[]
+        var digerGiderler = new[]
         {
             (-14, 2, "yapi_denetim", "Uludağ Yapı Denetim A.Ş.", "Yapı denetim hizmet bedeli", 1150000m, 20, 0, (string)null),
             (-13, 5, "proje_ruhsat_harc", "Atölye Mimarlık Ltd. Şti.", "Mimari, statik ve tesisat projeleri", 780000m, 20, 0, (string)null),
@@ -499,7 +499,7 @@ public static class SfkDemo
             (-4, 22, "genel_kurul_bakanlik", "Ticaret İl Müdürlüğü", "Olağan genel kurul Bakanlık temsilcisi ücreti", 9500m, 0, 0, (string)null),
             (-3, 28, "banka_masraf", "Ziraat Bankası", "Hesap işletim ve EFT masrafları", 1400m, 0, 0, (string)null),
         };
-        foreach (var (ay, gun, tur, firma, aciklama, matrah, kdv, stopaj, kart) in giderGunler)
+        foreach (var (ay, gun, tur, firma, aciklama, matrah, kdv, stopaj, kart) in digerGiderler)
         {
             app.Kaydet("gider", new Kayit
             {
@@ -512,19 +512,19 @@ public static class SfkDemo
             }, secenek: S);
         }
 
-        for (int ayi = -9; ayi <= 0; ayi++)
+        for (int ay = -9; ay <= 0; ay++)
         {
             app.Kaydet("gider", K(new
             {
-                tarih = Gun(ayi, 5), gider_turu = "muhasebe_musavirlik",
-                tedarikci = "Kenan Özdemir SMMM", aciklama = Sfk.AyMetni(Ay(ayi)) + " muhasebe ve müşavirlik ücreti",
+                tarih = Gun(ay, 5), gider_turu = "muhasebe_musavirlik",
+                tedarikci = "Kenan Özdemir SMMM", aciklama = Sfk.AyMetni(Ay(ay)) + " muhasebe ve müşavirlik ücreti",
                 matrah = 15000, kdv_orani = 20, stopaj_orani = 20,
-                durum = ayi < 0 ? "odendi" : "onaylandi", odeme_tarihi = ayi < 0 ? Gun(ayi, 8) : null,
+                durum = ay < 0 ? "odendi" : "onaylandi", odeme_tarihi = ay < 0 ? Gun(ay, 8) : null,
             }), secenek: S);
         }
 
         // ---------- 14. Bağımsız bölümler ve kura ----------
-        string[] blogu = {"A","B"};
+        string[] bloklar = {"A","B"};
         // Each block has 18 units: one shop, eight k2 units, seven k3 units and two k4 units. With
         // two blocks that gives 36 units against 34 shares.
         var tipler = new List<string>{"isyeri"};
@@ -535,7 +535,7 @@ public static class SfkDemo
         var cepheler = new[] { new[]{"guney","dogu"}, new[]{"guney","bati"}, new[]{"kuzey","dogu"},
             new[]{"kuzey","bati"}, new[]{"guney"}, new[]{"dogu"} };
 
-        foreach (var bblok in blogu)
+        foreach (var blok in bloklar)
         for (int i = 0; i < tipler.Count; i++)
         {
             var t = tipler[i];
@@ -546,8 +546,8 @@ public static class SfkDemo
             var cephe = string.Join(",", Demo.Sec(cepheler));
             app.Kaydet("bagimsiz_bolum", new Kayit
             {
-                ["bolum_kodu"] = bblok + "-" + kat.ToString("00", Inv) + "-" + (i + 1).ToString("00", Inv),
-                ["blok"] = bblok, ["kat"] = kat, ["daire_no"] = i + 1, ["tip"] = t,
+                ["bolum_kodu"] = blok + "-" + kat.ToString("00", Inv) + "-" + (i + 1).ToString("00", Inv),
+                ["blok"] = blok, ["kat"] = kat, ["daire_no"] = i + 1, ["tip"] = t,
                 ["brut_m2"] = brut, ["net_m2"] = Sfk.Yuvarla((decimal)brut * 0.82m, 1), ["cephe"] = cephe,
                 ["arsa_payi"] = Sfk.Yuvarla((decimal)brut / 4390m * 10000m, 0).ToString(Inv) + "/10000",
                 ["engelli_uygun"] = kat <= 1 && t != "isyeri" ? 1 : 0,
@@ -612,14 +612,14 @@ public static class SfkDemo
             var h = Sfk.Hisse(app, hid);
             // The fallback tuple covers an ortak_id that is not in ortakBilgi, so the lookup never
             // throws here.
-            var (ok, oi) = ortakBilgi.TryGetValue(h.Tam("ortak_id"), out var o) ? o : ("", (string)null);
+            var (gonderenAd, gonderenIban) = ortakBilgi.TryGetValue(h.Tam("ortak_id"), out var o) ? o : ("", (string)null);
             var pos = Demo.Olasilik(15);
             var k = new Kayit
             {
                 ["tarih"] = tarih, ["hisse_id"] = hid, ["tutar"] = Sfk.Yuvarla(tutar, 2),
                 ["odeme_yolu"] = pos ? "banka_pos" : "havale_eft",
-                ["gonderen_ad"] = ok,
-                ["gonderen_iban"] = pos ? null : oi,
+                ["gonderen_ad"] = gonderenAd,
+                ["gonderen_iban"] = pos ? null : gonderenIban,
                 ["banka_aciklama"] = (not ?? h.Metin("odeme_kodu") + " " + Tr.TrBuyuk(Sfk.AyMetni(tarih[..7])) + " TAKSIT"),
             };
             k["banka_referans"] = (pos ? "POS" : "EFT") + tarih.Replace("-", "") + Demo.Sayi(100000, 999999).ToString(Inv);

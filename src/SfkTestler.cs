@@ -58,13 +58,13 @@ namespace SeffafKoop
                 // It also falls well clear of any demo accruals for the same share and type, which
                 // would set off the duplicate rule early.
                 string bas = Ay(40), bit = Ay(41);
-                Kayit rapor() => new Kayit
+                Kayit Parti() => new Kayit
                 {
                     ["tur"] = "sermaye_payi", ["donem_bas"] = bas + "-01", ["donem_bit"] = bit + "-01",
                     ["vade_gunu"] = 5, ["dagitim"] = "katsayi", ["baz_tutar"] = 1000,
                     ["hedef"] = "konut_tipi", ["hedef_tipler"] = "dubleks", ["durum"] = "olusturuldu"
                 };
-                long tah = app.Kaydet("tahakkuk", rapor(), null, null, S);
+                long tah = app.Kaydet("tahakkuk", Parti(), null, null, S);
                 var satirlar = app.Listele("borc", new Kosul { ["tahakkuk_id"] = tah, ["hisse_id"] = hisse });
                 app.Dogrula(satirlar.Count == 2, "İki aylık parti 2 borç satırı üretmeli, bulunan: " + satirlar.Count);
                 // The amount is the base times the coefficient: 1000 × 1.25 = 1250 for each
@@ -72,10 +72,10 @@ namespace SeffafKoop
                 app.Dogrula(Math.Abs(satirlar[0].Ondalik("tutar") - 1250m) < 0.01m, "Tutar baz × katsayı = 1.250 olmalı, bulunan: " + satirlar[0].Metin("tutar"));
                 app.Dogrula(satirlar.Any(x => x.Metin("vade_tarihi") == bas + "-05"), "Vade, ayın 5. günü olmalı.");
 
-                // The report is built fresh by rapor() so the second save gets the same share,
+                // The batch is built fresh by Parti() so the second save gets the same share,
                 // period and type as the first. The only difference between the two runs is the
                 // duplicate.
-                string hata = HataVer(() => app.Kaydet("tahakkuk", rapor(), null, null, S));
+                string hata = HataVer(() => app.Kaydet("tahakkuk", Parti(), null, null, S));
                 app.Dogrula(hata != null && hata.Contains("Mükerrer"), "Aynı hisse/dönem/tür ikinci kez borçlandırılmamalı. Mesaj: " + hata);
 
                 // Gecikmiş borç + faiz: 35 gün, faiz yöntemine göre 365 ya da 30 gün esası
@@ -162,7 +162,7 @@ namespace SeffafKoop
             {
                 var (ortak, hisse) = HisseAc(app, "Test Devreden", "k1", 1.0m);
                 long devralan = app.Kaydet("ortak", new Kayit { ["ad_soyad"] = "Test Devralan", ["kisi_turu"] = "gercek" }, null, null, S);
-                Kayit devrRapor() => new Kayit
+                Kayit DevirKaydi() => new Kayit
                 {
                     ["hisse_id"] = hisse, ["tur"] = "devir", ["tarih"] = Tr.Bugun(), ["devralan_id"] = devralan,
                     ["noter_adi"] = "Test Noterliği", ["noter_yevmiye_no"] = "123", ["noter_tarihi"] = Tr.Bugun()
@@ -177,7 +177,7 @@ namespace SeffafKoop
                 }, null, null, S);
                 app.Kaydet("tahsilat", new Kayit { ["hisse_id"] = hisse, ["tarih"] = Tr.Bugun(), ["tutar"] = 2000, ["odeme_yolu"] = "havale_eft" }, null, null, S);
 
-                string h1 = HataVer(() => app.Kaydet("ortaklik_hareketi", devrRapor(), null, null, S));
+                string h1 = HataVer(() => app.Kaydet("ortaklik_hareketi", DevirKaydi(), null, null, S));
                 app.Dogrula(h1 != null && h1.Contains("karar"), "YK kararı olmadan devir engellenmeli. Mesaj: " + h1);
 
                 // A board meeting with 5 votes for and none against. The decision's result has to
@@ -187,7 +187,7 @@ namespace SeffafKoop
                 long karar = app.Db.DegerTam("SELECT `id` FROM `toplanti_karar` WHERE `toplanti_id` = ?", top);
                 app.Dogrula(app.Bul("toplanti_karar", karar)?.Metin("sonuc") == "kabul", "Oylardan karar sonucu \"kabul\" hesaplanmalı.");
 
-                var noterli = devrRapor();
+                var noterli = DevirKaydi();
                 // Only the notary journal number is cleared and a valid decision is attached. The
                 // rejection can then only come from the missing notary details.
                 noterli["noter_yevmiye_no"] = null;
@@ -198,7 +198,7 @@ namespace SeffafKoop
                 // The debt count is taken before the transfer, to show that no debt rows move or
                 // are created when the owner changes.
                 long borcTop = app.Db.DegerTam("SELECT COUNT(*) FROM `borc` WHERE `hisse_id` = ?", hisse);
-                var r = devrRapor(); r["yk_karar_id"] = karar;
+                var r = DevirKaydi(); r["yk_karar_id"] = karar;
                 long hr = app.Kaydet("ortaklik_hareketi", r, null, null, S);
                 Kayit hisseSon = Sfk.Hisse(app, hisse);
                 Kayit hareket = app.Bul("ortaklik_hareketi", hr);
