@@ -75,7 +75,7 @@ namespace SeffafKoop
                     if (so.Puan >= 80) yuksek += s.Tutar; else if (so.Puan >= 50) kontrol += s.Tutar; else eksik += s.Tutar;
                     var rozet = Ui.Rozet(so.Puan + " puan", so.Puan >= 80 ? "yesil" : so.Puan >= 50 ? "sari" : "kirmizi", true);
                     rozet.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-                    puanR = so.Neden.Count > 0 ? (UIElement)Ui.Dikey(3, rozet, Ui.Ipucu(string.Join(", ", so.Neden))) : rozet;
+                    puanR = so.Neden.Count > 0 ? Ui.Dikey(3, rozet, Ui.Ipucu(string.Join(", ", so.Neden))) : rozet;
                     sec = new CheckBox { IsChecked = so.Puan >= 80, VerticalAlignment = System.Windows.VerticalAlignment.Center, ToolTip = "Aktar" };
                     // A share is preselected only from 50 points upward; below that the picker
                     // starts empty so a weak guess is never saved by default.

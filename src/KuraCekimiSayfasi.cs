@@ -172,7 +172,7 @@ public static class KuraCekimiSayfasi
             satirlar.Add(new object[]
             {
                 e.Sira.ToString(Inv), e.Hisse, h is null ? "" : Sfk.OrtakAdi(app, h["ortak_id"]),
-                string.IsNullOrEmpty(e.Bolum) ? Ui.Rozet("Yedek sıra", "gri", true) as UIElement : Ui.Kalin(e.Bolum), e.Oncelikli != 0 ? Ui.Rozet("Öncelik alt kurası", "mor", true) : null
+                string.IsNullOrEmpty(e.Bolum) ? Ui.Rozet("Yedek sıra", "gri", true) : Ui.Kalin(e.Bolum), e.Oncelikli != 0 ? Ui.Rozet("Öncelik alt kurası", "mor", true) : null
             });
         }
         // Runs on every render of a drawn or approved lottery, so the badge reflects the current

@@ -2,7 +2,6 @@ using System.Globalization;
 using CY.Arayuz;
 using CY.Belge;
 using CY.Veri;
-using static SeffafKoop.Sfk;
 namespace SeffafKoop;
 /// <summary>
 /// Builds the member portal page. In portal mode it shows only the member linked to the current
@@ -106,7 +105,7 @@ public static class PortalSayfasi
                 foreach (var no in new[] { "fotograf1", "fotograf2" })
                     if (!r.Bos(no)) { string y = app.DosyaYolu(r.Metin(no)); if (System.IO.File.Exists(y)) try { foto.Children.Add(new System.Windows.Controls.Image { Source = new System.Windows.Media.Imaging.BitmapImage(new System.Uri(y)), MaxHeight = 180, MaxWidth = 280, Margin = new System.Windows.Thickness(0, 0, 10, 0) }); } catch (Exception) { } }
                 if (foto.Children.Count > 0) ic.Children.Add(foto);
-                ic.Children.Add(Ui.Tablo(new[] { (TabloSutunu)"Rapor", (TabloSutunu)"Planlanan:sag", (TabloSutunu)"Gerçekleşen:sag" }, raporlar.Select(r => (object[])new object[] { Tr.TarihBicim(r["rapor_tarihi"]), "%" + Tr.SayiKisa(r["planlanan_ilerleme"], 1), "%" + Tr.SayiKisa(r["gerceklesen_ilerleme"], 1) }).ToList(), bos: "Kayıt bulunamadı."));
+                ic.Children.Add(Ui.Tablo(new[] { (TabloSutunu)"Rapor", (TabloSutunu)"Planlanan:sag", (TabloSutunu)"Gerçekleşen:sag" }, raporlar.Select(r => new object[] { Tr.TarihBicim(r["rapor_tarihi"]), "%" + Tr.SayiKisa(r["planlanan_ilerleme"], 1), "%" + Tr.SayiKisa(r["gerceklesen_ilerleme"], 1) }).ToList(), bos: "Kayıt bulunamadı."));
                 yigin.Children.Add(Ui.Kart(ic, "İnşaat ilerlemesi · " + Tr.TarihBicim(r["rapor_tarihi"])));
             }
         }
@@ -133,14 +132,14 @@ public static class PortalSayfasi
         {
             // Only decisions from published meetings that have a non-empty portal summary are
             // listed, newest 12.
-            var kararlar = app.Db.Satirlar("SELECT k.`portal_ozeti`, k.`sonuc`, t.`tarih_saat`, t.`tur` FROM `toplanti_karar` k JOIN `toplanti` t ON t.`id` = k.`toplanti_id` WHERE t.`portalda_yayinla` = 1 AND k.`portal_ozeti` IS NOT NULL AND k.`portal_ozeti` <> '' ORDER BY t.`tarih_saat` DESC LIMIT 12").Select(k => (object[])new object[] { Tr.TarihBicim(Sfk.Gun(k.Metin("tarih_saat"))), Ui.SecimRozeti(app, "toplanti", "tur", k["tur"]), k.Metin("portal_ozeti"), Ui.SecimRozeti(app, "toplanti_karar", "sonuc", k["sonuc"]) }).ToList();
+            var kararlar = app.Db.Satirlar("SELECT k.`portal_ozeti`, k.`sonuc`, t.`tarih_saat`, t.`tur` FROM `toplanti_karar` k JOIN `toplanti` t ON t.`id` = k.`toplanti_id` WHERE t.`portalda_yayinla` = 1 AND k.`portal_ozeti` IS NOT NULL AND k.`portal_ozeti` <> '' ORDER BY t.`tarih_saat` DESC LIMIT 12").Select(k => new object[] { Tr.TarihBicim(Sfk.Gun(k.Metin("tarih_saat"))), Ui.SecimRozeti(app, "toplanti", "tur", k["tur"]), k.Metin("portal_ozeti"), Ui.SecimRozeti(app, "toplanti_karar", "sonuc", k["sonuc"]) }).ToList();
             if (kararlar.Count > 0) yigin.Children.Add(Ui.Kart(Ui.Tablo(new[] { (TabloSutunu)"Tarih", (TabloSutunu)"Kurul", (TabloSutunu)"Karar özeti:dolgu", (TabloSutunu)"Sonuç" }, kararlar, bos: "Kayıt bulunamadı."), "Yayımlanan karar özetleri"));
         }
         if (Yayinda("kura"))
         {
             // The result hash is cut to 24 characters for display. A shorter hash is shown in
             // full, still followed by an ellipsis.
-            var kuralar = app.Db.Satirlar("SELECT * FROM `kura` WHERE `durum` = 'onaylandi' ORDER BY `tarih_saat` DESC LIMIT 5").Select(k => (object[])new object[] { Tr.TarihBicim(Sfk.Gun(k.Metin("tarih_saat"))), Sfk.Etiket(Sfk.KonutTipleri, k["konut_tipi"], ""), k.Metin("uygun_hisse_sayisi") + " hisse / " + k.Metin("bolum_sayisi") + " bölüm", k.Metin("sonuc_hash").Substring(0, Math.Min(24, k.Metin("sonuc_hash").Length)) + "…" }).ToList();
+            var kuralar = app.Db.Satirlar("SELECT * FROM `kura` WHERE `durum` = 'onaylandi' ORDER BY `tarih_saat` DESC LIMIT 5").Select(k => new object[] { Tr.TarihBicim(Sfk.Gun(k.Metin("tarih_saat"))), Sfk.Etiket(Sfk.KonutTipleri, k["konut_tipi"], ""), k.Metin("uygun_hisse_sayisi") + " hisse / " + k.Metin("bolum_sayisi") + " bölüm", k.Metin("sonuc_hash").Substring(0, Math.Min(24, k.Metin("sonuc_hash").Length)) + "…" }).ToList();
             var plan = Ui.Dikey(10);
             foreach (var p in app.Db.Satirlar("SELECT * FROM `kura` WHERE `durum` = 'hazirlik' AND `tarih_saat` >= ? ORDER BY `tarih_saat` ASC LIMIT 3", Tr.Bugun()))
                 plan.Children.Add(Ui.Uyari("Planlanan kura: " + Sfk.Etiket(Sfk.KonutTipleri, p["konut_tipi"], "") + " grubu · " + Tr.TarihSaatBicim(p["tarih_saat"]) + (p.Bos("yer") ? "" : " · " + p.Metin("yer")) + ". Kuraya katılım için vadesi geçmiş borcun " + Tr.ParaBicim(p["borc_toleransi"]) + " tutarını aşmaması gerekir.", "bilgi"));

@@ -49,7 +49,7 @@ public sealed class SeffafKoopSektoru : ArayuzSektoru
             // access, so the amount stays hidden instead of looking settled. The row colour check
             // reads this value, and the red colour appears only when the value is shown and above
             // zero.
-            if (k.Id <= 0 || (!Sfk.ParaRolu(app) && !Sfk.PortalMu(app))) return (object?)null;
+            if (k.Id <= 0 || (!Sfk.ParaRolu(app) && !Sfk.PortalMu(app))) return null;
             decimal toplam = 0m;
             // Sums the overdue amount share by share through HisseOzet, so the member total always
             // matches the per-share figures. The cost is one summary per share the member holds.

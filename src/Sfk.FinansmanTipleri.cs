@@ -4,8 +4,6 @@ namespace SeffafKoop;
 
 public static partial class Sfk
 {
-    public sealed partial record HisseOzeti;
-
     /// <summary>
     /// Positional record, so every amount is passed in constructor order and compared by value.
     /// </summary>

@@ -1,22 +1,12 @@
 using System.Collections.Generic;
-using CY.Arayuz;
 using CY.Veri;
-
-using CY.Belge;
-
-using System.IO.Compression;
-using Microsoft.Win32;
-using System.Windows;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Security.Cryptography;
 
 namespace SeffafKoop
 {
     public static partial class Sfk
     {
 
-        public sealed partial record KuraSonucu(
+        public sealed record KuraSonucu(
         KuraGirdisi Girdi,
         List<KuraEslesmesi> Eslesme,
         string GirdiHash,
@@ -62,7 +52,7 @@ namespace SeffafKoop
         int Puan,
         List<string> Neden);
 
-        public sealed partial record HisseOzeti(
+        public sealed record HisseOzeti(
     decimal Tahakkuk,
     decimal Odenen,
     decimal Kalan,

@@ -22,7 +22,7 @@ public static class SfkDemo
     /// clamp.
     /// </summary>
     static string Ay(int fark)
-    { var d = Saat.Bugun; d = d.AddDays(1 - Saat.Bugun.Day).AddMonths(fark); return d.ToString("yyyy-MM", Inv); }
+        => Saat.Bugun.AddDays(1 - Saat.Bugun.Day).AddMonths(fark).ToString("yyyy-MM", Inv);
     /// <summary>
     /// Builds a "yyyy-MM-dd" date with a two-digit day. The day is not checked against the month's
     /// length, so every caller keeps g at 28 or below.

@@ -72,7 +72,7 @@ public static class SfkRaporlar
                 Sfk.Etiket(Sfk.KonutTipleri, h["konut_tipi"], "")
             };
             // Zero or near-zero amounts show as a dash instead of a formatted amount.
-            satir.AddRange(sayilar.Select(d => d > 0.0005m ? (object)Tr.ParaBicim(d) : "—"));
+            satir.AddRange(sayilar.Select(d => d > 0.0005m ? Tr.ParaBicim(d) : "—"));
             satir.Add(vadesi > 0.0005m ? Ui.Rozet(Tr.ParaBicim(vadesi), "kirmizi", true) : Ui.Rozet("Güncel", "yesil", true));
             satirlar.Add(satir.ToArray());
         }
@@ -223,10 +223,9 @@ public static class SfkRaporlar
     /// <summary>Bütçe / gerçekleşen (maliyet ve gider) + nakit akışı özeti.</summary>
     public static UIElement Butce(Uygulama app)
     {
-        // The realization rate is actual spending divided by budget, written as (g-b)/b*100+100.
-        // For example, a budget of 200 with 150 spent gives 75%. A zero or negative budget shows a
-        // dash.
-        string Oran(decimal b, decimal g) => b > 0 ? Tr.SayiKisa((g - b) / b * 100 + 100, 1) + "%" : "—";
+        // The realization rate is actual spending divided by budget. For example, a budget of 200
+        // with 150 spent gives 75%. A zero or negative budget shows a dash.
+        string Oran(decimal b, decimal g) => b > 0 ? Tr.SayiKisa(g / b * 100, 1) + "%" : "—";
         var f = Sfk.Finansman(app);
         var kok = Dikey(16);
         kok.Children.Add(Kart(Tablo(new[] { new TabloSutunu("Sınıf"), new TabloSutunu("Bütçe", sag: true), new TabloSutunu("Gerçekleşen", sag: true), new TabloSutunu("Kalan", sag: true), new TabloSutunu("Gerçekleşme oranı", sag: true) }, new[]
