@@ -5,13 +5,13 @@ using Xunit;
 
 namespace SeffafKoop.Tests;
 
-/// <summary>Kura, portal, belgeler, kullanıcılar ve roller, demo ve kaydetme hattı (issue 7 ve 8).</summary>
+/// <summary>Kura, portal, belgeler, kullanıcılar ve roller, demo ve kaydetme hattı.</summary>
 public class KuraPortalBelgeTestleri
 {
     static long Say(Uygulama app, string sql, params object?[] p) => app.Db.DegerTam(sql, p);
     static long KuraId(Uygulama app, string durum) => Say(app, "SELECT `id` FROM `kura` WHERE `durum` = ?", durum);
 
-    /// <summary>İş 10: hazırlıktaki 2+1 kurası çekilir ve onaylanır; bölümler hisselere, hisseler bölümlere tahsis edilir.</summary>
+    /// <summary>Hazırlıktaki 2+1 kurası çekilir ve onaylanır; bölümler hisselere, hisseler bölümlere tahsis edilir.</summary>
     [Fact]
     public void KuraCekilipOnaylanincaBolumlerHisselereTahsisEdilir()
     {
@@ -40,7 +40,7 @@ public class KuraPortalBelgeTestleri
         Assert.Equal(sayi, Say(app, "SELECT COUNT(*) FROM `bagimsiz_bolum` WHERE `tip` = 'k2' AND `tahsis_hisse_id` IS NOT NULL"));
     }
 
-    /// <summary>İş 10'un kuralları: tohum biçimi, yeniden çekim, çekilmeden onay, bozulmuş sonuç ve kilitli onaylı kura reddedilir.</summary>
+    /// <summary>Kura çekiminin kuralları: tohum biçimi, yeniden çekim, çekilmeden onay, bozulmuş sonuç ve kilitli onaylı kura reddedilir.</summary>
     [Fact]
     public void KuraKurallariHataliIslemleriReddeder()
     {
@@ -61,7 +61,7 @@ public class KuraPortalBelgeTestleri
         Assert.Equal(0, Say(app, "SELECT COUNT(*) FROM `bagimsiz_bolum` WHERE `tip` = 'k2' AND `tahsis_hisse_id` IS NOT NULL"));
     }
 
-    /// <summary>İş 11: ortak kimliğiyle listeler yalnız ortağın kendi satırlarını verir; bölümler yayımlanan kümeyi izler.</summary>
+    /// <summary>Ortak kimliğiyle listeler yalnız ortağın kendi satırlarını verir; bölümler yayımlanan kümeyi izler.</summary>
     [Fact]
     public void PortalOrtagaYalnizKendiSatirlariniGosterir()
     {
@@ -87,7 +87,7 @@ public class KuraPortalBelgeTestleri
         Assert.Equal(["ekstre", "kura"], Sfk.PortalYayin(app).Order());
     }
 
-    /// <summary>İş 12: hesap ekstresi, makbuz ve iki kura tutanağı kaydın rakamlarıyla kurulur ve PDF'e yazılır.</summary>
+    /// <summary>Hesap ekstresi, makbuz ve iki kura tutanağı kaydın rakamlarıyla kurulur ve PDF'e yazılır.</summary>
     [Fact]
     public void BelgelerKaydinRakamlariylaPdfOlarakYazilir()
     {
@@ -155,7 +155,7 @@ public class KuraPortalBelgeTestleri
         File.Delete(yol!);
     }
 
-    /// <summary>İş 13: rolle açılan kullanıcı kendi parolasıyla girer; yazma izni şemadaki rolü izler, portal rolü okuyamaz.</summary>
+    /// <summary>Rolle açılan kullanıcı kendi parolasıyla girer; yazma izni şemadaki rolü izler, portal rolü okuyamaz.</summary>
     [Fact]
     public void KullaniciRoluyleGirerVeIzinlerRoluIzler()
     {
@@ -180,7 +180,7 @@ public class KuraPortalBelgeTestleri
         Assert.All(app.Sema.Tablolar, t => Assert.False(app.Kimlik.Izin(t.Ad, "yaz") || app.Kimlik.Izin(t.Ad, "oku"), t.Ad));
     }
 
-    /// <summary>Demo (issue 7): boş veritabanında hatasız yüklenir ve anlatısındaki kayıtları üretir.</summary>
+    /// <summary>Demo: boş veritabanında hatasız yüklenir ve anlatısındaki kayıtları üretir.</summary>
     [Fact]
     public void DemoAnlatisindakiKayitlariUretir()
     {
@@ -217,7 +217,7 @@ public class KuraPortalBelgeTestleri
         Assert.Equal(2, Say(app, "SELECT COUNT(*) FROM `bagimsiz_bolum` WHERE `tip` = 'isyeri' AND `tahsis_hisse_id` IS NOT NULL"));
     }
 
-    /// <summary>Kaydetme hattı (design.md §5): KaydetSonra hatası kaydı da geri alır; tabloda olmayan ve boş zorunlu alan reddedilir.</summary>
+    /// <summary>Kaydetme hattı: KaydetSonra hatası kaydı da geri alır; tabloda olmayan ve boş zorunlu alan reddedilir.</summary>
     [Fact]
     public void KaydetHattiHataliKaydiGeriAlirVeyaReddeder()
     {

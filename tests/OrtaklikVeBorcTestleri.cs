@@ -24,7 +24,7 @@ public class OrtaklikVeBorcTestleri
     static Kayit Cikis(Uygulama app, long h, decimal kesinti) => app.Bul("ortaklik_hareketi", app.Kaydet("ortaklik_hareketi", new Kayit
         { ["hisse_id"] = h, ["tur"] = "cikis", ["tarih"] = Tr.Bugun(), ["yk_karar_id"] = Karar(app, "cikis_onayi"), ["iade_kesinti_gk"] = kesinti }))!;
 
-    /// <summary>İş 1: yeni hisse H- numarası, Luhn haneli ödeme kodu ve ilk kabul hareketi alır; hisseli ortak silinemez.</summary>
+    /// <summary>Yeni hisse H- numarası, Luhn haneli ödeme kodu ve ilk kabul hareketi alır; hisseli ortak silinemez.</summary>
     [Fact]
     public void HisseKarti_NumaraOdemeKoduVeIlkKabul()
     {
@@ -56,7 +56,7 @@ public class OrtaklikVeBorcTestleri
         Assert.Contains("(35)", R(new Kayit { ["ortak_id"] = o, ["konut_tipi"] = "k1", ["katsayi"] = 1m }));
     }
 
-    /// <summary>İş 2: çıkış iadesi = iade edilen türlerde ödenen + avans − vadesi geçmiş mahsubu − GK kesintisi; gelecek borç iptal olur.</summary>
+    /// <summary>Çıkış iadesi = iade edilen türlerde ödenen + avans − vadesi geçmiş mahsubu − GK kesintisi; gelecek borç iptal olur.</summary>
     [Fact]
     public void Cikis_IadeHesabi()
     {
@@ -90,7 +90,7 @@ public class OrtaklikVeBorcTestleri
         Assert.Equal((600m, "kapandi", 0m), (avans.Ondalik("tutar"), avans.Metin("durum"), Sfk.Hisse(app, h)!.Ondalik("avans_bakiye")));
     }
 
-    /// <summary>İş 2: boş hisseye kabul, vadesi gelmiş plan tutarlarını giriş farkı, sonrakileri taksit olarak borçlandırır.</summary>
+    /// <summary>Boş hisseye kabul, vadesi gelmiş plan tutarlarını giriş farkı, sonrakileri taksit olarak borçlandırır.</summary>
     [Fact]
     public void BosHisseyeKabul_GirisFarkiVeGelecekTaksitler()
     {
@@ -130,7 +130,7 @@ public class OrtaklikVeBorcTestleri
         Assert.Contains("önce tahsilatı işleyin", R("H-0010", "miras_intikal", Karar(app, "devir_onayi"), borcDevri: "devreden_kapatti"));
     }
 
-    /// <summary>İş 3: önizlenen parti borçlara döner (yuvarlama farkı en büyük paya ve son aya); iptalde ödemeli satır kalır.</summary>
+    /// <summary>Önizlenen parti borçlara döner (yuvarlama farkı en büyük paya ve son aya); iptalde ödemeli satır kalır.</summary>
     [Fact]
     public void Parti_PlandanBorclaraVeIptal()
     {
@@ -183,7 +183,7 @@ public class OrtaklikVeBorcTestleri
         Assert.Contains("yeniden açılamaz", R(new Kayit { ["durum"] = "olusturuldu" }, id));
     }
 
-    /// <summary>İş 4: ay sonu faizi gecikmiş anapara kalanına ayrı borç yazar, son faiz tarihini işler; aynı ay ikinci kez işletilmez.</summary>
+    /// <summary>Ay sonu faizi gecikmiş anapara kalanına ayrı borç yazar, son faiz tarihini işler; aynı ay ikinci kez işletilmez.</summary>
     [Fact]
     public void Faiz_AySonuIsletilirVeTekrarlanmaz()
     {
@@ -225,7 +225,7 @@ public class OrtaklikVeBorcTestleri
         Assert.Equal(12m, app.Bul("tahakkuk", Sfk.FaizOlustur(app, ay))!.Ondalik("olusan_toplam"));
     }
 
-    /// <summary>İş 5: finansman açığı ve ek taksit dağılımı demoda; sayfanın taslak partisi oluşturulunca aktif hisselere borç olur.</summary>
+    /// <summary>Finansman açığı ve ek taksit dağılımı demoda; sayfanın taslak partisi oluşturulunca aktif hisselere borç olur.</summary>
     [Fact]
     public void Finansman_EkTaksitTaslagiBorcaDoner()
     {

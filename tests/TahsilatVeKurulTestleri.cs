@@ -4,7 +4,7 @@ using Xunit;
 
 namespace SeffafKoop.Tests;
 
-/// <summary>Banka ekstresi, ihtar süreci, genel kurul nisabı ve ilerleme raporları (issue 8, iş 6-9).</summary>
+/// <summary>Banka ekstresi, ihtar süreci, genel kurul nisabı ve ilerleme raporları.</summary>
 public class TahsilatVeKurulTestleri
 {
     static readonly KaydetSecenek S = KaydetSecenek.SessizSecenek;
@@ -32,7 +32,7 @@ public class TahsilatVeKurulTestleri
 
     static List<string> Sonuclar(Uygulama app, Kayit t) => app.Kalemler("toplanti", t.Id).Select(m => m.Metin("sonuc")).ToList();
 
-    /// <summary>İş 6: ekstre çözülür, ödeme kodu / IBAN / tutarla eşleşir, tahsilata döner; aynı satır ikinci kez reddedilir.</summary>
+    /// <summary>Ekstre çözülür, ödeme kodu / IBAN / tutarla eşleşir, tahsilata döner; aynı satır ikinci kez reddedilir.</summary>
     [Fact]
     public void BankaEkstresiEslesirTahsilataDonerAyniSatirReddedilir()
     {
@@ -70,7 +70,7 @@ public class TahsilatVeKurulTestleri
         Assert.Equal(1, app.Db.DegerTam("SELECT COUNT(*) FROM `tahsilat` WHERE `tekil_anahtar` = ?", tekrar.Anahtar));
     }
 
-    /// <summary>İş 6'nın ayrıştırması: virgül ayracında "7.500,00", tırnak içi virgül, sıfır tutar, yinelenen satır, sekme ayracı.</summary>
+    /// <summary>Ekstre ayrıştırması: virgül ayracında "7.500,00", tırnak içi virgül, sıfır tutar, yinelenen satır, sekme ayracı.</summary>
     [Fact]
     public void BankaAyristirAyraclariVeTekrarlayanSatirlari()
     {
@@ -90,7 +90,7 @@ public class TahsilatVeKurulTestleri
         Assert.Equal(("2026-03-06", 1500m, "VELİ, ALİ"), (t.Tarih, t.Tutar, t.Gonderen));
     }
 
-    /// <summary>İş 6'nın eşleşme puanı: birikimli açık borç, hisse no, bozuk kontrol hanesi, 100 tavanı.</summary>
+    /// <summary>Eşleşme puanı: birikimli açık borç, hisse no, bozuk kontrol hanesi, 100 tavanı.</summary>
     [Fact]
     public void EslesmePuaniKurallari()
     {
@@ -111,7 +111,7 @@ public class TahsilatVeKurulTestleri
         Assert.Equal((1L, 100), E(100, "GUL 0012 5 H12", "YILMAZ ALİ", YeniIban));
     }
 
-    /// <summary>İş 7: ihtar adayı için süreç açılır; vadesi geçmiş borç tümüyle ödenince kendiliğinden kapanır.</summary>
+    /// <summary>İhtar adayı için süreç açılır; vadesi geçmiş borç tümüyle ödenince kendiliğinden kapanır.</summary>
     [Fact]
     public void IhtarAdayaAcilirOdemeyleKapanir()
     {
@@ -135,7 +135,7 @@ public class TahsilatVeKurulTestleri
         Assert.Equal(("odendi_kapandi", Tr.Bugun()), (k.Metin("asama"), k.Metin("kapanis_tarihi")));
     }
 
-    /// <summary>İş 7'nin kuralları: açılış engelleri, süre sınırı, ihraç kararı ve hisse durumu, ödeme ihracı kapatmaz, itiraz süresi.</summary>
+    /// <summary>İhtar sürecinin kuralları: açılış engelleri, süre sınırı, ihraç kararı ve hisse durumu, ödeme ihracı kapatmaz, itiraz süresi.</summary>
     [Fact]
     public void IhtarAcilisVeIhracKurallari()
     {
@@ -176,7 +176,7 @@ public class TahsilatVeKurulTestleri
         Assert.Equal("aktif", Sfk.Hisse(app, h)!.Metin("durum"));
     }
 
-    /// <summary>İş 8: birinci oturum nisabı oy hakkı olanların dörtte biri; ibrada YK üyelerinin oyu sayılmaz.</summary>
+    /// <summary>Birinci oturum nisabı oy hakkı olanların dörtte biri; ibrada YK üyelerinin oyu sayılmaz.</summary>
     [Fact]
     public void GenelKurulNisabiVeIbraMaddesi()
     {
@@ -204,7 +204,7 @@ public class TahsilatVeKurulTestleri
         Assert.Equal((5, "kabul"), (kalem.Tam("oy_disi"), kalem.Metin("sonuc")));
     }
 
-    /// <summary>İş 8: nisap yoksa oylanan maddeler ertelenir; dörtte bir yukarı yuvarlanır; ikinci oturum nisabı YK+DK'nın iki katı.</summary>
+    /// <summary>Nisap yoksa oylanan maddeler ertelenir; dörtte bir yukarı yuvarlanır; ikinci oturum nisabı YK+DK'nın iki katı.</summary>
     [Fact]
     public void NisapYoksaMaddelerErtelenir()
     {
@@ -221,7 +221,7 @@ public class TahsilatVeKurulTestleri
         Assert.Equal(["ertelendi"], Sonuclar(app, t));
     }
 
-    /// <summary>İş 8'in hata yolları (vekâlet, hazır sayısı, ibra oyları) ve YK nisabının salt çoğunluğu.</summary>
+    /// <summary>Genel kurul nisabının hata yolları (vekâlet, hazır sayısı, ibra oyları) ve YK nisabının salt çoğunluğu.</summary>
     [Fact]
     public void ToplantiSayiHatalariVeKurulNisabi()
     {
@@ -236,7 +236,7 @@ public class TahsilatVeKurulTestleri
         Assert.Contains("kurul üye sayısını (5) aşamaz", Mesaj(() => Yk(6)));
     }
 
-    /// <summary>İş 9: rapor S-eğrisi değeriyle kaydedilir; onaylı rapor değişmez, silinmez; düşüş açıklama ister.</summary>
+    /// <summary>İlerleme raporu S-eğrisi değeriyle kaydedilir; onaylı rapor değişmez, silinmez; düşüş açıklama ister.</summary>
     [Fact]
     public void IlerlemeRaporuPlanlananOnayVeDusus()
     {
