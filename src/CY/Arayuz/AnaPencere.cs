@@ -91,13 +91,13 @@ internal sealed class AnaPencere : Window
     {
         var e = Ui.Uyari(mesaj, tur);
         bildirimler.Children.Add(e);
-        var zaman = new DispatcherTimer { Interval = TimeSpan.FromSeconds(6) };
-        zaman.Tick += (_, _) => { zaman.Stop(); bildirimler.Children.Remove(e); };
-        zaman.Start();
+        var zamanlayici = new DispatcherTimer { Interval = TimeSpan.FromSeconds(6) };
+        zamanlayici.Tick += (_, _) => { zamanlayici.Stop(); bildirimler.Children.Remove(e); };
+        zamanlayici.Start();
     }
 
     private object Pano() =>
-        Ui.Dikey(16, App.Davranis.PanoOgeleri.OrderBy(p => p.Sira).Select(p => Eleman(Guvenli(() => p.Ciz(App)))).ToArray());
+        Ui.Dikey(16, App.Davranis.PanoOgeleri.Select(p => Eleman(Guvenli(() => p.Ciz(App)))).ToArray());
 
     /// <summary>Şemadaki sektör ayarları; her biri "sektor_" + kod anahtarıyla yazılır.</summary>
     private object Ayarlar()

@@ -20,10 +20,10 @@ public static class Baslat
         var app = new Uygulama(Path.Combine(klasor, sektor.Marka.AsciiAd + ".db"), Sema.Varsayilan(), d);
         var i = Array.IndexOf(args, "--ekran");
         var sonuc = 1;
-        var parca = new Thread(() => sonuc = i >= 0 && i + 1 < args.Length ? Ekran(sektor, app, args[i + 1]) : Pencereler(sektor, app));
-        parca.SetApartmentState(ApartmentState.STA);
-        parca.Start();
-        parca.Join();
+        var isParcacigi = new Thread(() => sonuc = i >= 0 && i + 1 < args.Length ? Ekran(sektor, app, args[i + 1]) : Pencereler(sektor, app));
+        isParcacigi.SetApartmentState(ApartmentState.STA);
+        isParcacigi.Start();
+        isParcacigi.Join();
         return sonuc;
     }
 

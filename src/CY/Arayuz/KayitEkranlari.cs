@@ -50,7 +50,7 @@ internal static class KayitEkranlari
             var kTablo = app.Sema.Tablo(kt);
             var ka = kTablo.Alanlar.Where(a => !a.Sistem && a.Ad != kTablo.Ust).ToList();
             govde.Children.Add(Ui.Kart(Ui.Tablo(ka.Select(a => new TabloSutunu(a.Etiket)),
-                app.Kalemler(tablo, id).Select(x => ka.Select(a => (object?)Deger(app, kt, a, x[a.Ad])))), kTablo.Etiket));
+                app.Kalemler(tablo, id).Select(x => ka.Select(a => Deger(app, kt, a, x[a.Ad])))), kTablo.Etiket));
         }
         var icerik = new SayfaIcerigi(govde) { AltBaslik = app.GorunumAdi(tablo, id) };
         foreach (var b in t.Belgeler) icerik.Aksiyonlar.Add(Ui.Buton(b.Metin, "hayalet", "yazdir", () => Gezgin.Yazdir(tablo, id, b.Deger)));
@@ -69,11 +69,11 @@ internal static class KayitEkranlari
     }
 
     /// <summary>Yeni (id null) ya da var olan kaydın formu; kaydedilen id ya da vazgeçilirse null.</summary>
-    internal static long? Form(Uygulama app, string tablo, long? id, Dictionary<string, object?> on)
+    internal static long? Form(Uygulama app, string tablo, long? id, Dictionary<string, object?> varsayilanlar)
     {
         var t = app.Sema.Tablo(tablo);
         var k = id is long i ? app.Bul(tablo, i) : null;
-        var girdiler = Girdiler(app, t, a => k != null ? k[a.Ad] : on.TryGetValue(a.Ad, out var v) ? v : Uygulama.VarsayilanDeger(a));
+        var girdiler = Girdiler(app, t, a => k != null ? k[a.Ad] : varsayilanlar.TryGetValue(a.Ad, out var v) ? v : Uygulama.VarsayilanDeger(a));
         var govde = Ui.Dikey(10, girdiler.Select(g => g.Eleman).ToArray());
         var kalemler = new List<(long Id, List<Girdi> Girdiler, UIElement Kart)>();
         if (t.Kalemler is { } kt)
@@ -100,15 +100,15 @@ internal static class KayitEkranlari
         Window w = null!;
         var kaydet = Ui.Buton("Kaydet", "ana", "onay", () =>
         {
-            var kayit = Kaydi(on, girdiler);
-            var kk = t.Kalemler == null ? null : kalemler.Select(x =>
+            var kayit = Kaydi(varsayilanlar, girdiler);
+            var kalemKayitlari = t.Kalemler == null ? null : kalemler.Select(x =>
             {
                 var r = Kaydi([], x.Girdiler);
                 if (x.Id > 0) r["id"] = x.Id;
                 return r;
             }).ToList();
             long yeni = 0;
-            if (!KayitIslemleri.Dene(app, () => yeni = app.Kaydet(tablo, kayit, id, kk))) return;
+            if (!KayitIslemleri.Dene(app, () => yeni = app.Kaydet(tablo, kayit, id, kalemKayitlari))) return;
             sonuc = yeni;
             w.DialogResult = true;
             KayitIslemleri.Duyur(tablo, yeni);
@@ -161,10 +161,10 @@ internal static class KayitEkranlari
             .Select(a => { var (e, oku) = Editor(app, a, deger(a)); return (a.Ad, e, oku); }).ToList();
 
     /// <summary>Çağıranın verdiği değerler (sistem alanları dahil), üstüne formdaki değerler.</summary>
-    private static Kayit Kaydi(Dictionary<string, object?> on, List<Girdi> girdiler)
+    private static Kayit Kaydi(Dictionary<string, object?> varsayilanlar, List<Girdi> girdiler)
     {
         var k = new Kayit();
-        foreach (var (ad, v) in on) k[ad] = v;
+        foreach (var (ad, v) in varsayilanlar) k[ad] = v;
         foreach (var g in girdiler) k[g.Ad] = g.Oku();
         return k;
     }

@@ -426,7 +426,7 @@ public static class Ui
             }
         }
 
-        Satir(s.Select(c => (object?)c.Baslik), baslikZemini, true, null);
+        Satir(s.Select(c => c.Baslik), baslikZemini, true, null);
         var i = 0;
         foreach (var satir in satirlar)
         {
